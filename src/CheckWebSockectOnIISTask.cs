@@ -1,0 +1,37 @@
+using Microsoft.Win32;
+using System.Threading;
+
+namespace PelriVik
+{
+    public class CheckWebSockectOnIISTask : CheckTask
+    {
+        public CheckWebSockectOnIISTask() : base("Web Socket Protocol")
+        {
+
+        }
+
+        /// <summary>
+        /// Reads the IIS WebSockets component flag from the local machine registry.
+        /// </summary>
+        public override TaskStatus DoCheck()
+        {
+            var RegOutput = Registry.GetValue($"HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\InetStp\\Components",
+            "WebSockets", null);
+            // A missing registry value is treated as disabled, so the check warns rather than
+            // fails.
+            if (RegOutput == null || (int)RegOutput < -1) 
+            {
+                // Title and link properties are changed on the dispatcher thread, while the status
+                // is returned right away.
+                Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, (ThreadStart)delegate {
+                    Title += " Is Disabled";
+                    IsLink = true;
+                    LinkAddress = "https://docs.microsoft.com/en-us/iis/get-started/whats-new-in-iis-8/iis-80-websocket-protocol-support#step-by-step-instructions";
+                });
+                FailedDescription = $"Web Socket Protocol";
+                return TaskStatus.Warning;
+            }
+            return TaskStatus.Success;
+        }
+    }
+}

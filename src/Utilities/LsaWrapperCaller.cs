@@ -1,0 +1,14 @@
+namespace PelriVik.Utilities
+{
+  public static class LsaWrapperCaller
+  {
+    public static void AddPrivileges(string account, string privilege)
+    {
+      // The wrapper is disposed right after the single call, even if it throws.
+      using (LsaWrapper lsaWrapper = new LsaWrapper())
+      {
+        lsaWrapper.AddPrivileges(account, privilege);
+      }
+    }
+  }
+}
