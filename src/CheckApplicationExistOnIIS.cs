@@ -1,4 +1,3 @@
-using ObdaNia;
 using PelriVik.Utilities;
 
 namespace PelriVik

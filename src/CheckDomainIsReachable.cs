@@ -1,4 +1,3 @@
-using ObdaNia;
 using System;
 using System.Net;
 using System.Net.NetworkInformation;

@@ -1,4 +1,3 @@
-using ObdaNia;
 using PelriVik.Model;
 using System.Linq;
 using System.Net;

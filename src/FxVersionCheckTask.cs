@@ -1,4 +1,3 @@
-using ObdaNia;
 using PelriVik.Utilities;
 using System.Windows.Threading;
 using System.Threading;

@@ -19,7 +19,7 @@ namespace PelriVik
     /// <summary>
     /// Chooses how the installer logs in to SQL Server.
     /// </summary>
-    public enum SQLAuthentication
+    public enum MSSQLAuthentication
     {
         /// <summary>
         /// Windows Authentication (Specified as "integrated security=SSPI" in connection string)
@@ -28,12 +28,12 @@ namespace PelriVik
         /// <summary>
         /// SQL Server Authentication (Sepcified as "uid=myuser;pwd=mypass")
         /// </summary>
-        NativeSqlSecurity
+        SQLServerSecurity
     }
     /// <summary>
     /// Connection string is either built from basic fields or supplied in full as custom text.
     /// </summary>
-    public enum SQLConnectionType
+    public enum MSSQLConnectionType
     {
         Basic,
         Custom

@@ -1,5 +1,4 @@
 using System.ServiceProcess;
-using ObdaNia;
 using PelriVik.Utilities;
 using Microsoft.Win32;
 using System.Windows.Threading;

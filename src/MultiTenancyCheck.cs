@@ -1,5 +1,4 @@
 using System;
-using Decisions.Logging;
 using System.Data.SqlClient;
 namespace PelriVik
 {

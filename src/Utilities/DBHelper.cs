@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Data.SqlClient;
-using WizardStep;
 using System.Data;
 using Microsoft.Win32;
 using System.IO;
@@ -280,6 +279,21 @@ namespace PelriVik.Utilities
                 Log.Current.LogError(ex, "Error occurred during database creation");
 
                 throw new Exception("Unable to create the Decisions Database",ex);
+            }
+        }
+
+        /// <summary>
+        /// Whether SQL Server already has the setup's database; connects without a database.
+        /// </summary>
+        public static bool DatabaseExists(this WizardSetup setup)
+        {
+            using (var con = setup.GetDBConnection(false))
+            {
+                con.Open();
+                var cmd = con.CreateCommand();
+                AddDatabaseNameParameter(cmd, setup.TxtDBDatabase);
+                cmd.CommandText = "SELECT COUNT(*) FROM sys.databases WHERE name = @DatabaseName";
+                return Convert.ToInt32(cmd.ExecuteScalar()) > 0;
             }
         }
 

@@ -1,4 +1,3 @@
-using Decisions.Logging;
 using System;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.ComponentModel;
-using PelriVik.Data;
 using System.Net;
 using System.Text.RegularExpressions;
 using System.Text;

@@ -3,7 +3,6 @@ using System.ComponentModel;
 using System.Windows.Controls;
 using PelriVik.Utilities;
 using Microsoft.Win32;
-using PelriVik.Connections;
 using System.IO;
 using System.Windows;
 

@@ -10,11 +10,8 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Xml;
 using System.Xml.XPath;
-using Decisions.Logging;
 
-using PelriVik.Utilities.Win32;
 using PelriVik.Utilities;
-using PelriVik.Helpers;
 
 namespace PelriVik.WizUI
 {
