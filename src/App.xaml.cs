@@ -44,6 +44,8 @@ namespace PelriVik
         /// </summary>
         private void Application_Startup(object sender, StartupEventArgs e)
         {
+            // The module pages read web listings in code page 1252.
+            System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
             if (RebootPendingTask.IsRebootPending())
             {
                 MessageBoxResult messageResult = MessageBox.Show("There is a system reboot pending, this is known to cause errors when installing to IIS.  Please reboot the system and try your install again. Do you want to install with system reboot pending ?", "Confirmation", MessageBoxButton.YesNo);
@@ -73,7 +75,7 @@ namespace PelriVik
             // PostgreSQL and always leads to the window.
             if (cmdLineArgsPassedIn.Length != 0 && cmdLineArgsPassedIn[0].Contains("/postgres"))
             {
-                MainWindow.ALLOW_POSTGRES = true;
+                PelriVik.MainWindow.ALLOW_POSTGRES = true;
                 isPostgreSQLInstaller = true;
             }
 

@@ -131,6 +131,7 @@ namespace PelriVik.WizUI
             }
 
             _window.Setup.IsSQLServer = radioAZURE.IsChecked.Value || radioMSSQL.IsChecked.Value;
+            _window.Setup.SQLConnectionType = radioCustomConnection.IsChecked.Value ? MSSQLConnectionType.Custom : MSSQLConnectionType.Basic;
 
             if (radioWinSecurity.IsChecked.Value)
             {

@@ -107,6 +107,10 @@ namespace PelriVik.WizUI
 
 		private void btnStartOver_Click(object sender, RoutedEventArgs e)
 		{
+			this.AfterStepCompleted();
+			this._window.Setup.InstallationMessages.Clear();
+			this.txtMessages.Text = string.Empty;
+			this._window.CurrentStep = this._window.WizardSteps[0];
 		}
 
 		private void btnShowLogs_Click(object sender, RoutedEventArgs e)

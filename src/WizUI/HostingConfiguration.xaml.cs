@@ -9,6 +9,16 @@ namespace PelriVik.WizUI
 		public HostingConfiguration(MainWindow mainWindow) : base(mainWindow)
 		{
 			this.InitializeComponent();
+			this.radioSelfHosting.IsChecked = this._window.Setup.HostingType == PelriVik.HostingOptions.SelfHosting;
+			this.radioIISHosting.IsChecked = this._window.Setup.HostingType == PelriVik.HostingOptions.IISHosting;
+		}
+
+		/// <summary>
+		/// The chosen mechanism decides the checks, the pages and how the server is hosted.
+		/// </summary>
+		private void HostingChanged(object sender, RoutedEventArgs e)
+		{
+			this._window.Setup.HostingType = this.radioSelfHosting.IsChecked == true ? PelriVik.HostingOptions.SelfHosting : PelriVik.HostingOptions.IISHosting;
 		}
 		public override int Order
 		{

@@ -169,6 +169,7 @@ namespace PelriVik.WizUI
             if (answer == MessageBoxResult.Yes)
             {
                 btnCancel.IsEnabled = false;
+                _window.Setup.InstallStatus = InstallStatusEnum.Canceled;
             }
         }
 

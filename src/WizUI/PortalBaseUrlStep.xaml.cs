@@ -142,24 +142,24 @@ namespace PelriVik.WizUI
         /// </summary>
         public void WriteSetting(XmlDocument xdoc)
         {
-            PelriVik.Utilities.Log.Current.LogDebug("writting portal base url info into settings.xml");
+            Log.Current.LogDebug("writting portal base url info into settings.xml");
             PelriVik.Utilities.SettingsHelper.WriteStringNode(xdoc, "/Settings/PortalBaseUrl", _window.Setup.TxtBaseUrl);
-            PelriVik.Utilities.Log.Current.LogDebug("writting enable http info into settings.xml");
+            Log.Current.LogDebug("writting enable http info into settings.xml");
             PelriVik.Utilities.SettingsHelper.WriteStringNode(xdoc, "/Settings/EnableHttp", _window.Setup.EnableHttp.ToString().ToLower());
-            PelriVik.Utilities.Log.Current.LogDebug("writting enable https info into settings.xml");
+            Log.Current.LogDebug("writting enable https info into settings.xml");
             PelriVik.Utilities.SettingsHelper.WriteStringNode(xdoc, "/Settings/EnableHttps", _window.Setup.EnableHttps.ToString().ToLower());
-            PelriVik.Utilities.Log.Current.LogDebug("writting http port info into settings.xml");
+            Log.Current.LogDebug("writting http port info into settings.xml");
             PelriVik.Utilities.SettingsHelper.WriteStringNode(xdoc, "/Settings/HttpPort", _window.Setup.HttpPort.ToString());
-            PelriVik.Utilities.Log.Current.LogDebug("writting https port info into settings.xml");
+            Log.Current.LogDebug("writting https port info into settings.xml");
             PelriVik.Utilities.SettingsHelper.WriteStringNode(xdoc, "/Settings/HttpsPort", _window.Setup.HttpsPort.ToString());
-            PelriVik.Utilities.Log.Current.LogDebug("writting HttpsCertificatePath info into settings.xml");
+            Log.Current.LogDebug("writting HttpsCertificatePath info into settings.xml");
             PelriVik.Utilities.SettingsHelper.WriteStringNode(xdoc, "/Settings/HttpsCertificatePath", _window.Setup.HttpsCertificatePath);
-            PelriVik.Utilities.Log.Current.LogDebug("writting HttpsCertificatePassword info into settings.xml");
+            Log.Current.LogDebug("writting HttpsCertificatePassword info into settings.xml");
             // The certificate password is written in the same form it is held in Setup.
             PelriVik.Utilities.SettingsHelper.WriteStringNode(xdoc, "/Settings/HttpsCertificatePassword", _window.Setup.HttpsCertificatePassword);
-            PelriVik.Utilities.Log.Current.LogDebug("writing enable http to https redirection info into settings.xml");
+            Log.Current.LogDebug("writing enable http to https redirection info into settings.xml");
             PelriVik.Utilities.SettingsHelper.WriteStringNode(xdoc, "/Settings/EnableHttpToHttpsRedirection", _window.Setup.EnableHttpToHttpsRedirection.ToString().ToLower());
-            PelriVik.Utilities.Log.Current.LogDebug("writing self hosting virtual directory name info into settings.xml");
+            Log.Current.LogDebug("writing self hosting virtual directory name info into settings.xml");
             PelriVik.Utilities.SettingsHelper.WriteStringNode(xdoc, "/Settings/SelfHostingVirtualDirectoryName", _window.Setup.TxtVirtualDirectoryName);
 
         }
@@ -169,18 +169,18 @@ namespace PelriVik.WizUI
         /// </summary>
         public void ReadSettingInfo(XPathNavigator nav)
         {
-            PelriVik.Utilities.Log.Current.LogDebug("reading portal base url info from settings.xml");
+            Log.Current.LogDebug("reading portal base url info from settings.xml");
             _window.Setup.TxtBaseUrl = PelriVik.Utilities.SettingsHelper.ReadStringNode(nav, "/Settings/PortalBaseUrl");
-            PelriVik.Utilities.Log.Current.LogDebug("reading HttpsCertificatePath info from settings.xml");
+            Log.Current.LogDebug("reading HttpsCertificatePath info from settings.xml");
             _window.Setup.HttpsCertificatePath = PelriVik.Utilities.SettingsHelper.ReadStringNode(nav, "/Settings/HttpsCertificatePath");
-            PelriVik.Utilities.Log.Current.LogDebug("reading HttpsCertificatePassword info from settings.xml");
+            Log.Current.LogDebug("reading HttpsCertificatePassword info from settings.xml");
             _window.Setup.HttpsCertificatePassword = PelriVik.Utilities.SettingsHelper.ReadStringNode(nav, "/Settings/HttpsCertificatePassword");
-            PelriVik.Utilities.Log.Current.LogDebug("reading EnableHttp info from settings.xml");
+            Log.Current.LogDebug("reading EnableHttp info from settings.xml");
             string EnableHttp = PelriVik.Utilities.SettingsHelper.ReadStringNode(nav, "/Settings/EnableHttp");
             Boolean enableHttp;
             Boolean.TryParse(EnableHttp, out enableHttp);
             _window.Setup.EnableHttp = enableHttp;
-            PelriVik.Utilities.Log.Current.LogDebug("reading EnableHttps info from settings.xml");
+            Log.Current.LogDebug("reading EnableHttps info from settings.xml");
             string EnableHttps = PelriVik.Utilities.SettingsHelper.ReadStringNode(nav, "/Settings/EnableHttps");
             Boolean enablesHttps;
             Boolean.TryParse(EnableHttps, out enablesHttps);
@@ -201,7 +201,7 @@ namespace PelriVik.WizUI
             Boolean enablehttptohttpsredirection;
             Boolean.TryParse(EnableHttpToHttpsRedirection, out enablehttptohttpsredirection);
             _window.Setup.EnableHttpToHttpsRedirection = enablehttptohttpsredirection;
-            PelriVik.Utilities.Log.Current.LogDebug("reading SelfHostingVirtualDirectoryName info from settings.xml");
+            Log.Current.LogDebug("reading SelfHostingVirtualDirectoryName info from settings.xml");
             _window.Setup.TxtVirtualDirectoryName = PelriVik.Utilities.SettingsHelper.ReadStringNode(nav, "/Settings/SelfHostingVirtualDirectoryName");
         }
 

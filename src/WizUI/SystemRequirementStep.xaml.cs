@@ -6,6 +6,7 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media.Imaging;
 using System.Windows.Navigation;
@@ -96,6 +97,7 @@ namespace PelriVik.WizUI
             {
                 Tasks.Add(new IISCheckTask());
                 Tasks.Add(new CheckHostingBundleTask());
+                Tasks.Add(new CheckWebSockectOnIISTask());
             }
 
             // Runs for every hosting type, after the web server checks and before the database
@@ -111,6 +113,7 @@ namespace PelriVik.WizUI
                 try
                 {
                     Tasks.Add(new SQLServerCheckTask(_window.Setup.GetDBConnectionString(false), _window.Setup.TxtServiceAccountUsername, _window.Setup.TxtServiceAccountPassword, _window.Setup.SkipDatabaseConnectionTesting));
+                    Tasks.Add(new MultiTenancyCheck(_window.Setup.GetDBConnectionString(true), DbHelper.TestDatabaseAlreadyExists(_window.Setup)));
                 }
                 catch (Exception)
                 {

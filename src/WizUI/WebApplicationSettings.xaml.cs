@@ -16,10 +16,10 @@ namespace PelriVik.WizUI
         public override string Description => "Advanced settings for web application configuration.";
 
         /// <summary>
-        /// The step can be skipped when hosting type is iis, or when installing on the local
-        /// machine without changing settings on update.
+        /// The step picks the IIS site and application pool, so it is skipped for self hosting,
+        /// and when installing on the local machine without changing settings on update.
         /// </summary>
-        public override bool CanSkipStep => _window.Setup.HostingType == HostingType.iis || (_window.Setup.IsInstalledOnLocalMachine && !_window.Setup.ChangeSettingsOnUpdate);
+        public override bool CanSkipStep => _window.Setup.HostingType == HostingOptions.SelfHosting || (_window.Setup.IsInstalledOnLocalMachine && !_window.Setup.ChangeSettingsOnUpdate);
 
         public bool IsActive { get; set; }
         public string DisplayText
