@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using Npgsql;
 using PelriVik.Utilities;
 using Xunit;
@@ -78,10 +79,15 @@ namespace PelriVik.Tests
         }
 
         [Fact]
-        public void TestDBConnection_Postgres()
+        public void TestDBConnection_Postgres_WarnsOnServer15AndFailsOnWrongPassword()
         {
             var setup = new WizardSetup { DataBaseType = DataBaseType.POSTGRES, PostgresConnectionString = TempDatabase.Server };
-            Assert.Null(Record.Exception(() => setup.TestDBConnection()));
+            Assert.IsType<WarningException>(Record.Exception(() => setup.TestDBConnection()));
+
+            setup.PostgresConnectionString = new NpgsqlConnectionStringBuilder(TempDatabase.Server) { Password = "wrong" }.ToString();
+            var failure = Record.Exception(() => setup.TestDBConnection());
+            Assert.IsType<Exception>(failure);
+            Assert.Contains("password", failure.Message);
         }
 
         [Fact]

@@ -88,7 +88,7 @@ namespace PelriVik.Utilities
         }
 
         /// <summary>
-        /// For Postgres the check status is not inspected, so a failed check does not throw here.
+        /// A failed check throws with its description; a warning throws a WarningException.
         /// </summary>
         public static void TestDBConnection(this WizardSetup setup)
         {
@@ -97,6 +97,10 @@ namespace PelriVik.Utilities
                 PostgresDBCheckTask dbChecker =
                 new PostgresDBCheckTask(setup.PostgresConnectionString, false);
                 var status = dbChecker.DoCheck();
+                if (status == TaskStatus.Failed)
+                    throw new Exception(dbChecker.FailedDescription ?? dbChecker.Title);
+                if (status == TaskStatus.Warning)
+                    throw new WarningException(dbChecker.FailedDescription);
             }
             else
             {
