@@ -61,6 +61,12 @@ namespace PelriVik
             get { return setup; }
             set
             {
+                // What is installed on this machine stays when a setup is loaded from a file.
+                if (setup != null)
+                {
+                    value.IsInstalledOnLocalMachine = setup.IsInstalledOnLocalMachine;
+                    value.IsOlderVersionDetected = setup.IsOlderVersionDetected;
+                }
                 setup = value;
                 if (WizardSteps != null)
                     setup.WizardSteps = WizardSteps;

@@ -37,6 +37,7 @@ namespace PelriVik
 
         public WizardSetup()
         {
+            SourcePath = ApplicationExecutablePath;
             InstallationMessages = new ObservableCollection<string>();
             Modules = new List<string>();
             LicensedModules = new List<string>();
@@ -85,7 +86,12 @@ namespace PelriVik
         private string companyName;
         public string CompanyName { get => companyName; set => Set(ref companyName, value); }
 
+        /// <summary>
+        /// The folder the installer runs from, with its staged package; not kept in setup files,
+        /// which may come from another machine.
+        /// </summary>
         private string sourcePath;
+        [XmlIgnore]
         public string SourcePath { get => sourcePath; set => Set(ref sourcePath, value); }
 
         private string destinationPath;
@@ -397,7 +403,6 @@ namespace PelriVik
             ServerType = ServerType.Standard;
             HostingType = HostingOptions.IISHosting;
             CompanyName = "TorvoTro";
-            SourcePath = ApplicationExecutablePath;
             DestinationPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "TorvoTro");
             AlternateInstallerSource = AlternateSource.Staged;
             TxtAlternateDirectorySource = SourcePath;
