@@ -1,3 +1,4 @@
+using System;
 using System.Net;
 using System.Net.Sockets;
 using PelriVik.Model;
@@ -61,6 +62,22 @@ namespace PelriVik.Tests
         public void SystemRamCheck_Succeeds()
         {
             Assert.Equal(TaskStatus.Success, new SystemRamCheckTask().DoCheck());
+        }
+
+        private class ThrowingCheck : CheckTask
+        {
+            public ThrowingCheck() : base("Throwing check") { }
+            public override TaskStatus DoCheck() => throw new InvalidOperationException("boom");
+        }
+
+        [Fact]
+        public void BeginCheck_AnExceptionFailsTheCheckWithItsMessage()
+        {
+            var check = new ThrowingCheck();
+            check.BeginCheck();
+            Assert.True(System.Threading.SpinWait.SpinUntil(() => check.Status != TaskStatus.Running, 5000));
+            Assert.Equal(TaskStatus.Failed, check.Status);
+            Assert.Equal("boom", check.FailedDescription);
         }
     }
 }
