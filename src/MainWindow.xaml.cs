@@ -44,7 +44,7 @@ namespace PelriVik
             Setup = newSetup;
             WizardSteps = WizardStepsUtility.GetWizardStepsInstance(this);
             Setup.WizardSteps = WizardSteps;
-            Setup.ReadInstalledApplicationInfo();
+            Setup.ReadInstalledSettings();
 
             DataBaseConfigurationStep databaseStep = WizardSteps.OfType<DataBaseConfigurationStep>().FirstOrDefault();
             if (databaseStep != null)

@@ -488,7 +488,7 @@ namespace PelriVik
         #region Installed application
 
         /// <summary>
-        /// Reads the install record, and the installed Settings.xml through the steps that read
+        /// Reads the install record, then the installed Settings.xml through the steps that read
         /// settings when steps are set.
         /// </summary>
         public void ReadInstalledApplicationInfo()
@@ -503,9 +503,19 @@ namespace PelriVik
                 HostingType = hosting;
             TxtSite = RegistryHelper.GetValueFromDecisionsRegistry("SiteName");
             TxtApplicationPool = RegistryHelper.GetValueFromDecisionsRegistry("ApplicationPool");
+            ReadInstalledSettings();
+        }
 
+        /// <summary>
+        /// Reads the installed Settings.xml through the steps that read settings; nothing when
+        /// the server is not installed or no steps are set.
+        /// </summary>
+        public void ReadInstalledSettings()
+        {
+            if (!IsInstalledOnLocalMachine || WizardSteps == null)
+                return;
             string settingsFile = Path.Combine(GetDecisionsServerPath() ?? string.Empty, "Settings.xml");
-            if (WizardSteps != null && File.Exists(settingsFile))
+            if (File.Exists(settingsFile))
             {
                 XPathNavigator nav = new XPathDocument(settingsFile).CreateNavigator();
                 foreach (ISettingReader reader in WizardSteps.OfType<ISettingReader>())

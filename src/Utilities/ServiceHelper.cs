@@ -31,12 +31,14 @@ namespace PelriVik.Utilities
         /// </summary>
         public static void StopApplicationService(string machineName, string serviceName, string displayName)
         {
-            if (string.IsNullOrEmpty(machineName) ? !ServiceExists(serviceName) : !ServiceController.GetServices(machineName).Any(s => s.ServiceName == serviceName))
+            ServiceController[] services = string.IsNullOrEmpty(machineName) ? ServiceController.GetServices() : ServiceController.GetServices(machineName);
+            ServiceController controller = services.FirstOrDefault(s => string.Equals(s.ServiceName, serviceName, StringComparison.OrdinalIgnoreCase));
+            if (controller == null)
             {
                 Log.Current.LogDebug($"{displayName} service not found, nothing to stop.");
                 return;
             }
-            using (ServiceController controller = string.IsNullOrEmpty(machineName) ? new ServiceController(serviceName) : new ServiceController(serviceName, machineName))
+            using (controller)
             {
                 if (controller.Status == ServiceControllerStatus.Stopped)
                     return;
