@@ -6,7 +6,7 @@ namespace PelriVik
 {
     /// <summary>
     /// Connects to the server from the given connection string and reads its version string to
-    /// judge whether it is Postgres 12.
+    /// judge whether it is Postgres 12 or above.
     /// </summary>
     public class PostgresDBCheckTask : CheckTask
     {
@@ -44,8 +44,6 @@ namespace PelriVik
 
         private void TestConnectionDirectly()
         {
-            NpgsqlCommand command;
-            NpgsqlConnection conn;
             string sql;
 
             string databaseVersion = "";
@@ -61,9 +59,9 @@ namespace PelriVik
             _connStr = conBuilder.ToString();//we don't need any other info from this conStr due to the checks the UI is doing.
             try
             {
-                conn = new NpgsqlConnection(_connStr);
+                using var conn = new NpgsqlConnection(_connStr);
                 conn.Open();
-                command = new NpgsqlCommand(sql, conn);
+                using var command = new NpgsqlCommand(sql, conn);
                 databaseVersion = command.ExecuteScalar().ToString();
                 version = databaseVersion;
                 // Only text before the first dot is tested, e.g. "PostgreSQL 12.4 on x86_64" gives
@@ -72,9 +70,9 @@ namespace PelriVik
                 majVersion = dotIndex == -1 ? databaseVersion : databaseVersion.Substring(0, dotIndex);
                 conn.Close();
 
-                // Only a major part ending in "12" counts as Success; any other version, including
-                // newer ones, gives a Warning with the raw text.
-                if (majVersion.EndsWith("12"))
+                // A major part ending in a version of 12 or above counts as Success; an older or
+                // unreadable version gives a Warning with the raw text.
+                if (int.TryParse(majVersion.Substring(majVersion.LastIndexOf(' ') + 1), out int major) && major >= 12)
                 {
                     status = TaskStatus.Success;
                 }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using Npgsql;
 using PelriVik.Utilities;
 using Xunit;
@@ -53,11 +52,10 @@ namespace PelriVik.Tests
     public class PostgresTests
     {
         [Fact]
-        public void DoCheck_GoodConnection_WarnsWithVersionOfServer15()
+        public void DoCheck_GoodConnection_SucceedsOnServer12OrAbove()
         {
             var check = new PostgresDBCheckTask(TempDatabase.Server, false);
-            Assert.Equal(TaskStatus.Warning, check.DoCheck());
-            Assert.Contains("PostgreSQL 15", check.FailedDescription);
+            Assert.Equal(TaskStatus.Success, check.DoCheck());
         }
 
         [Fact]
@@ -79,10 +77,10 @@ namespace PelriVik.Tests
         }
 
         [Fact]
-        public void TestDBConnection_Postgres_WarnsOnServer15AndFailsOnWrongPassword()
+        public void TestDBConnection_Postgres_PassesOnServer12OrAboveAndFailsOnWrongPassword()
         {
             var setup = new WizardSetup { DataBaseType = DataBaseType.POSTGRES, PostgresConnectionString = TempDatabase.Server };
-            Assert.IsType<WarningException>(Record.Exception(() => setup.TestDBConnection()));
+            Assert.Null(Record.Exception(() => setup.TestDBConnection()));
 
             setup.PostgresConnectionString = new NpgsqlConnectionStringBuilder(TempDatabase.Server) { Password = "wrong" }.ToString();
             var failure = Record.Exception(() => setup.TestDBConnection());
