@@ -17,9 +17,9 @@ namespace PelriVik
         {
             var RegOutput = Registry.GetValue($"HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\InetStp\\Components",
             "WebSockets", null);
-            // A missing registry value is treated as disabled, so the check warns rather than
-            // fails.
-            if (RegOutput == null || (int)RegOutput < -1) 
+            // A missing or zero registry value is treated as disabled, so the check warns rather
+            // than fails.
+            if (RegOutput == null || (int)RegOutput < 1) 
             {
                 // Title and link properties are changed on the dispatcher thread, while the status
                 // is returned right away.

@@ -56,7 +56,7 @@ namespace PelriVik
             }
 
             //If service is not in running state then start it.
-            ServiceController sc = new ServiceController("W3SVC");
+            using ServiceController sc = new ServiceController("W3SVC");
             // A stopped service is started, but the check does not wait for Running; a start that
             // throws fails the check.
             if (sc.Status != ServiceControllerStatus.Running)
@@ -80,10 +80,10 @@ namespace PelriVik
             }
 
             // The default -1 comes back when the value is absent but the key exists; null means
-            // the key itself is missing. The cast assumes a DWORD value.
+            // the key itself is missing. An installed component has the DWORD value 1.
             object staticContentInstalled = Registry.GetValue(RegistryProperties.ComponentsKeyName, RegistryProperties.StaticContentKeyValue, -1);
 
-            if (staticContentInstalled == null || (int)staticContentInstalled < -1)
+            if (staticContentInstalled == null || (int)staticContentInstalled < 1)
             {
                 Dispatcher.BeginInvoke(DispatcherPriority.Normal, new ThreadStart(delegate
                 {
