@@ -19,7 +19,7 @@ namespace PelriVik.Utilities
         {
             // /qn runs without UI. The log is a relative path, resolved against the current
             // directory, so "C:\pkg\Setup.msi" logs to "Setup.msi.log".
-            RunMsiInstaller(installerFilePath, string.Format("/i \"{0}\" /qn INSTALLDIR=\"{1}\" /l {2}.log ALLUSERS=1",
+            RunMsiInstaller(installerFilePath, string.Format("/i \"{0}\" /qn INSTALLDIR=\"{1}\" /l \"{2}.log\" ALLUSERS=1",
                 installerFilePath, destinationFolder, Path.GetFileName(installerFilePath)));
         }
 
@@ -34,7 +34,7 @@ namespace PelriVik.Utilities
             {
                 // /x receives productId; installerFilePath only names the log. Every failure,
                 // including a non-zero exit code, is swallowed.
-                RunMsiInstaller(installerFilePath, string.Format("/x \"{0}\" /qn /l {1}.log",
+                RunMsiInstaller(installerFilePath, string.Format("/x \"{0}\" /qn /l \"{1}.log\"",
                     productId, Path.GetFileName(installerFilePath)));
             }
             catch (Exception) { }
