@@ -17,7 +17,7 @@ namespace PelriVik
             double radius = (double)values[2];
 
 
-            double ratio = radius / (maxNumber - currentNumber) * 360;
+            double ratio = currentNumber / maxNumber * 360;
 
             // Subtracting 90 degrees puts zero at the top of the circle, since screen y grows
             // downward.
