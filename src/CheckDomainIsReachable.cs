@@ -35,7 +35,7 @@ namespace PelriVik
                 WebRequest request = WebRequest.Create(domainUrl);    
                 // GetResponse throws on error status codes and network failures; both land in the
                 // catch and fail the check.
-                WebResponse checkResponse = request.GetResponse();
+                using WebResponse checkResponse = request.GetResponse();
             }
             catch (Exception e)
             {

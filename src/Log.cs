@@ -13,17 +13,20 @@ namespace PelriVik
         {
             get
             {
-                if (instance == null)
+                lock (instanceLock)
                 {
-                    string name = AppDomain.CurrentDomain.FriendlyName;
-                    if (string.IsNullOrEmpty(name)) name = "default";
-                    name += ".log";
-                    string dir = Path.Combine(WizardSetup.ApplicationExecutablePath, "InstallerLogs");
+                    if (instance == null)
+                    {
+                        string name = AppDomain.CurrentDomain.FriendlyName;
+                        if (string.IsNullOrEmpty(name)) name = "default";
+                        name += ".log";
+                        string dir = Path.Combine(WizardSetup.ApplicationExecutablePath, "InstallerLogs");
 
-                    if (!Directory.Exists(dir))
-                        Directory.CreateDirectory(dir);
+                        if (!Directory.Exists(dir))
+                            Directory.CreateDirectory(dir);
 
-                    instance = new Log(Path.Combine(dir, name));
+                        instance = new Log(Path.Combine(dir, name));
+                    }
                 }
                 return instance;
             }
@@ -31,6 +34,7 @@ namespace PelriVik
 
         private object lockedObj = new object();
         private static Log instance = null;
+        private static readonly object instanceLock = new object();
         private StreamWriter writer = null;
 
         public Log(string filename)

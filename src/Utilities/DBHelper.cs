@@ -234,7 +234,7 @@ namespace PelriVik.Utilities
         {
 			try
             {
-                var con = setup.GetDBConnection(false);
+                using var con = setup.GetDBConnection(false);
                 con.Open();
                 var cmd = con.CreateCommand();
 
@@ -349,7 +349,7 @@ namespace PelriVik.Utilities
         {
             try
             {
-                var con = setup.GetDBConnection(false);
+                using var con = setup.GetDBConnection(false);
                 con.Open();
                 var cmd = con.CreateCommand();
                 // This is done if you are trying to create a database in SQLServer that already exists

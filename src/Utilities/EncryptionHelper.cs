@@ -225,7 +225,7 @@ namespace PelriVik.Utilities
 			}
 			if (value.Length > RSA_MAX_BLOCKSIZE)
 			{
-				throw new ArgumentOutOfRangeException("Encryption value exceeded the maximum RSA block size (" + RSA_MAX_BLOCKSIZE.ToString() + ")");
+				throw new ArgumentOutOfRangeException("value", "Encryption value exceeded the maximum RSA block size (" + RSA_MAX_BLOCKSIZE.ToString() + ")");
 			}
 
 			//This encryption service only supports RSA 
@@ -356,7 +356,7 @@ namespace PelriVik.Utilities
 		public EncryptionKeyPair GenerateRSAKey()
 		{
 			// Each call creates a new provider and so a new key pair.
-			RSACryptoServiceProvider provider = new RSACryptoServiceProvider();
+			using RSACryptoServiceProvider provider = new RSACryptoServiceProvider();
 
 			EncryptionKeyPair pair = new EncryptionKeyPair();
 

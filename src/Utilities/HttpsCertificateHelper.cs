@@ -27,7 +27,7 @@ namespace PelriVik.Utilities
         {
             try
             {
-                X509Store store = new X509Store(STORE_NAME, StoreLocation.LocalMachine);
+                using X509Store store = new X509Store(STORE_NAME, StoreLocation.LocalMachine);
                 store.Open(OpenFlags.ReadOnly);
                 return store.Certificates.Cast<X509Certificate2>().ToArray();
             }

@@ -22,7 +22,7 @@ namespace PelriVik.Utilities
 
 			try
 			{
-				ServerManager serverManager = new ServerManager();
+				using ServerManager serverManager = new ServerManager();
 				ApplicationPool appPool = serverManager.ApplicationPools[applicationPoolName];
 				// An existing pool is left as is and only a warning is shown. Its settings are not
 				// compared, and the method does not throw.
@@ -60,7 +60,7 @@ namespace PelriVik.Utilities
 		public static void CreateIISVirtualDirectory(string directory, string alias, string site, string applicationPool)
 		{
 			Log.Current.LogDebug($"Getting an IIS7 Manager for site: {site} with app pool {applicationPool}");
-			var iis = new Microsoft.Web.Administration.ServerManager();
+			using var iis = new Microsoft.Web.Administration.ServerManager();
 
 			// Leading slashes are stripped and one is restored, so "app", "/app" and "//app" all
 			// become "/app".
@@ -85,7 +85,7 @@ namespace PelriVik.Utilities
 		{
 			Log.Current.LogDebug("Installing on IIS Root Site");
 			Log.Current.LogDebug($"Getting an IIS Manager for site: {site} with app pool {applicationPool}");
-			var iis = new Microsoft.Web.Administration.ServerManager();
+			using var iis = new Microsoft.Web.Administration.ServerManager();
 
 			// This only repoints the existing root application; it adds nothing.
 			iis.Sites[site].Applications["/"].VirtualDirectories["/"].PhysicalPath = physicalPath;
@@ -101,7 +101,7 @@ namespace PelriVik.Utilities
 		{
 			if (string.IsNullOrEmpty(alias)) throw new ArgumentException("alias cannot be null nor empty", nameof(alias));
 
-			var iis = new Microsoft.Web.Administration.ServerManager();
+			using var iis = new Microsoft.Web.Administration.ServerManager();
 			Log.Current.LogDebug("Looking for " + alias + " application on IIS");
 			Application app = null;
 			// A missing site skips the search and ends in the "not found" log, not an exception.
@@ -137,7 +137,7 @@ namespace PelriVik.Utilities
 		{
 			try
 			{
-				var iis = new Microsoft.Web.Administration.ServerManager();
+				using var iis = new Microsoft.Web.Administration.ServerManager();
 				ApplicationPoolCollection applicationCollection = iis.ApplicationPools;
 				var appPoolList = new System.Collections.Generic.List<string>();
 				foreach (ApplicationPool appPool in applicationCollection)
@@ -165,7 +165,7 @@ namespace PelriVik.Utilities
 		{
 			try
 			{
-				var iis = new Microsoft.Web.Administration.ServerManager();
+				using var iis = new Microsoft.Web.Administration.ServerManager();
 				SiteCollection sitesCollection = iis.Sites;
 				var siteList = new System.Collections.Generic.List<string>();
 				foreach (Site site in sitesCollection)

@@ -105,7 +105,7 @@ namespace PelriVik.Utilities
 					CreateNoWindow = true,
 					RedirectStandardOutput = true
 				};
-				Process proc = Process.Start(processStartInfo);
+				using Process proc = Process.Start(processStartInfo);
 
 				// ReadToEnd blocks until the command closes its output.
 				string response = proc.StandardOutput.ReadToEnd();
@@ -129,7 +129,7 @@ namespace PelriVik.Utilities
 			bool isInstalled = false;
 
 			// Only the WOW6432Node view is read. A missing key means false.
-			var key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\WOW6432Node\Microsoft\Updates\.NET Core", false);
+			using var key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\WOW6432Node\Microsoft\Updates\.NET Core", false);
 			if (key != null)
 			{
 				string[] subKeyNames = key.GetSubKeyNames();

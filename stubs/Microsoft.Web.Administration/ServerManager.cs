@@ -10,7 +10,7 @@ namespace Microsoft.Web.Administration
 	/// Loads applicationHost.config when built; the collections edit it in memory and
 	/// CommitChanges writes it back.
 	/// </summary>
-	public class ServerManager
+	public class ServerManager : IDisposable
 	{
 		/// <summary>
 		/// Names the applicationHost.config to use instead of IIS's own (there is no IIS on Linux).
@@ -34,6 +34,13 @@ namespace Microsoft.Web.Administration
 		public SiteCollection Sites { get; }
 
 		public ApplicationPoolCollection ApplicationPools { get; }
+
+		/// <summary>
+		/// Holds no handles: the file is read when built and written by CommitChanges.
+		/// </summary>
+		public void Dispose()
+		{
+		}
 
 		public void CommitChanges()
 		{
