@@ -95,7 +95,13 @@ namespace PelriVik.WizUI
 					}
 					catch (Exception ex)
 					{
-						MessageBox.Show("Error Uninstalling Decisions." + Environment.NewLine + "Error Message : " + ex.Message, "Error Uninstalling Decisions", MessageBoxButton.OK, MessageBoxImage.Question);
+						MessageBox.Show("Error Uninstalling Decisions." + Environment.NewLine + "Error Message : " + ex.Message, "Error Uninstalling Decisions", MessageBoxButton.OK, MessageBoxImage.Error);
+						this.Dispatcher.Invoke(new Action(() =>
+						{
+							this.btnReinstall.IsEnabled = true;
+							this.txtRemove.Text = "REMOVE";
+							this.SetControlsState();
+						}));
 					}
 				});
 				// Runs as soon as the task is queued, not when the uninstall finishes.
