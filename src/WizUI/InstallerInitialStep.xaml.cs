@@ -75,7 +75,7 @@ namespace PelriVik.WizUI
 			if (dResult == MessageBoxResult.Yes)
 			{
 				this.btnRemove.IsEnabled = false;
-				this.Cursor = Cursors.Pen;
+				this.Cursor = Cursors.Wait;
 				this.txtRemove.Text = "REMOVING . . .";
 				this.btnReinstall.IsEnabled = false;
 				this.btnRestartService.IsEnabled = false;
@@ -90,6 +90,7 @@ namespace PelriVik.WizUI
 						this._window.Setup.UnInstall(new ConsoleReporter(), true);
 						this.Dispatcher.Invoke(new Action(() =>
 						{
+							this.Cursor = Cursors.Arrow;
 							this.AfterUninstallCompleted();
 						}));
 					}
@@ -98,14 +99,13 @@ namespace PelriVik.WizUI
 						MessageBox.Show("Error Uninstalling Decisions." + Environment.NewLine + "Error Message : " + ex.Message, "Error Uninstalling Decisions", MessageBoxButton.OK, MessageBoxImage.Error);
 						this.Dispatcher.Invoke(new Action(() =>
 						{
+							this.Cursor = Cursors.Arrow;
 							this.btnReinstall.IsEnabled = true;
 							this.txtRemove.Text = "REMOVE";
 							this.SetControlsState();
 						}));
 					}
 				});
-				// Runs as soon as the task is queued, not when the uninstall finishes.
-				this.Cursor = Cursors.Arrow;
 			}
 		}
 
