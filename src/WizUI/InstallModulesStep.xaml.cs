@@ -159,7 +159,7 @@ namespace PelriVik.WizUI
             var updatedModuleList = new List<string>();
             foreach (string module in moduleList)
             {
-                if (_window.Setup.Modules.Contains(module))
+                if (_window.Setup.Modules != null && _window.Setup.Modules.Contains(module))
                     updatedModuleList.Add(module);
             }
             _window.Setup.Modules = updatedModuleList;
