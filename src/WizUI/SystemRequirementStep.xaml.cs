@@ -324,7 +324,7 @@ namespace PelriVik.WizUI
         {
             // Keeps the result area 50 pixels shorter than the control, leaving room for the
             // header row; for example, 400 becomes 350.
-            this.TaskResultBlock.Height = sizeInfo.NewSize.Height - 50;
+            this.TaskResultBlock.Height = Math.Max(0, sizeInfo.NewSize.Height - 50);
             base.OnRenderSizeChanged(sizeInfo);
         }
 
