@@ -34,8 +34,8 @@ namespace PelriVik.WizUI
             // A new picture every 5 seconds.
             rotateImageTimer.Interval = new TimeSpan(0, 0, 5);
             rotateImageTimer.Tick += new EventHandler(rotateImageTimer_Tick);
-            // Six pictures. The wrap check in the tick handler uses index 5, so the array length
-            // and that check must change together.
+            // Six pictures. The wrap checks in the tick handler and on load use index 5, so the
+            // array length and those checks must change together.
             imagePaths = new string[6];
             nextImage = 0;
             imagePaths[0] = "../img/installer_440-1.png";
@@ -99,8 +99,8 @@ namespace PelriVik.WizUI
             // Loaded runs on the UI thread, so the current dispatcher handed to BeginInstall is
             // the UI dispatcher.
             _window.Setup.BeginInstall(Dispatcher.CurrentDispatcher);
-            nextImage = nextImage == 6 ? nextImage = 0 : nextImage++;
             imgDemo.Source = new BitmapImage(new Uri(imagePaths[nextImage], UriKind.Relative));
+            nextImage = nextImage == 5 ? 0 : nextImage + 1;
             rotateImageTimer.Start();
         }
 
