@@ -116,7 +116,7 @@ namespace PelriVik.WizUI
                     path = _window.Setup.TxtAlternateURLSource + "/" + "licensedmodules";
                     //Get the contents of the page via C# code:
                     var request = (HttpWebRequest)WebRequest.Create(path);
-                    var response = (HttpWebResponse)request.GetResponse();
+                    using var response = (HttpWebResponse)request.GetResponse();
                     // On .NET Core, code page 1252 needs the code pages encoding provider
                     // registered, otherwise this throws. Any failure here ends in the catch below
                     // with the list box left unset.
@@ -134,7 +134,6 @@ namespace PelriVik.WizUI
                     // This replaces the list rather than adding to it. Unlike the directory case,
                     // the core package and digit-prefixed names are not filtered here.
                     moduleFiles = links.ToList();
-                    response.Close();
                 }
 
                 if (_window.Setup.LicensedModules != null && _window.Setup.LicensedModules.Count > 0)

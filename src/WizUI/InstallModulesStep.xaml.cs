@@ -101,7 +101,7 @@ namespace PelriVik.WizUI
                     path = _window.Setup.TxtAlternateURLSource;
                     //Get the contents of the page via C# code:
                     var request = (HttpWebRequest)WebRequest.Create(path);
-                    var response = (HttpWebResponse)request.GetResponse();
+                    using var response = (HttpWebResponse)request.GetResponse();
                     var encoding0 = Encoding.GetEncoding(1252);
                     var responseStream0 = new StreamReader(response.GetResponseStream(), encoding0);
                     var web = responseStream0.ReadToEnd();
@@ -113,7 +113,6 @@ namespace PelriVik.WizUI
                                  select s)
                         .ToArray();
                     moduleFiles = links.ToList();
-                    response.Close();
                 }
 
                 // Runs for both sources, so a core package in a web listing is removed too,
