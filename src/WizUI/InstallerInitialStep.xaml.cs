@@ -155,7 +155,7 @@ namespace PelriVik.WizUI
 				this.btnRemove.Visibility = Visibility.Hidden;
 				this.btnEditSetting.IsEnabled = false;
 				this.txtRestartService.Text = "STOPPING...";
-				this.btnRestartService.IsEnabled = true;
+				this.btnRestartService.IsEnabled = false;
 
 				// The UI dispatcher is captured here on the UI thread and passed as state, because
 				// the worker thread needs it to update the buttons.
