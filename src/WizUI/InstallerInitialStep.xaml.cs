@@ -229,7 +229,7 @@ namespace PelriVik.WizUI
 						{
 							this.txtRestartService.Text = "WAITING...";
 						}));
-					HttpWebResponse response = hwr.GetResponse() as HttpWebResponse;
+					using HttpWebResponse response = hwr.GetResponse() as HttpWebResponse;
                     // Only 200, 302 and 301 re-enable the buttons; any other status that does not
                     // throw leaves them disabled with "WAITING...".
                     if (response.StatusCode == System.Net.HttpStatusCode.OK
@@ -276,7 +276,7 @@ namespace PelriVik.WizUI
 
 				ServiceHelper.StartApplicationService("DecisionsServer");
 
-				ServiceController ctrl = new ServiceController("DecisionsServer");
+				using ServiceController ctrl = new ServiceController("DecisionsServer");
 
 				// Polls once a second; the loop ends when the service is Running or leaves
 				// StartPending, for example when it stops or fails.
@@ -325,7 +325,7 @@ namespace PelriVik.WizUI
 		{
 			// Output is redirected and shell execution is off, so the reset runs with no visible
 			// console.
-			Process iisProcess = new Process();
+			using Process iisProcess = new Process();
 			iisProcess.StartInfo.FileName = "iisreset.exe";
 			iisProcess.StartInfo.RedirectStandardOutput = true;
 			iisProcess.StartInfo.UseShellExecute = false;
