@@ -205,6 +205,7 @@ namespace PelriVik.WizUI
 					catch (Exception ex)
 					{
 						Log.Current.LogError(ex, "Error loading during Settings.xml file");
+						MessageBox.Show("Settings file could not be read." + Environment.NewLine + "Error Message : " + ex.Message);
 					}
 				}
 			}
