@@ -143,6 +143,7 @@ namespace PelriVik.WizUI
             catch (System.Exception ex)
             {
                 Log.Current.LogError(ex, ex.Message);
+                MessageBox.Show("The modules could not be listed." + Environment.NewLine + ex.Message);
             }
 
         }
