@@ -75,7 +75,7 @@ namespace PelriVik.WizUI
 			if (dResult == MessageBoxResult.Yes)
 			{
 				this.btnRemove.IsEnabled = false;
-				this.Cursor = Cursors.Pen;
+				this.Cursor = Cursors.Wait;
 				this.txtRemove.Text = "REMOVING . . .";
 				this.btnReinstall.IsEnabled = false;
 				this.btnRestartService.IsEnabled = false;
@@ -90,16 +90,22 @@ namespace PelriVik.WizUI
 						this._window.Setup.UnInstall(new ConsoleReporter(), true);
 						this.Dispatcher.Invoke(new Action(() =>
 						{
+							this.Cursor = Cursors.Arrow;
 							this.AfterUninstallCompleted();
 						}));
 					}
 					catch (Exception ex)
 					{
-						MessageBox.Show("Error Uninstalling Decisions." + Environment.NewLine + "Error Message : " + ex.Message, "Error Uninstalling Decisions", MessageBoxButton.OK, MessageBoxImage.Question);
+						MessageBox.Show("Error Uninstalling Decisions." + Environment.NewLine + "Error Message : " + ex.Message, "Error Uninstalling Decisions", MessageBoxButton.OK, MessageBoxImage.Error);
+						this.Dispatcher.Invoke(new Action(() =>
+						{
+							this.Cursor = Cursors.Arrow;
+							this.btnReinstall.IsEnabled = true;
+							this.txtRemove.Text = "REMOVE";
+							this.SetControlsState();
+						}));
 					}
 				});
-				// Runs as soon as the task is queued, not when the uninstall finishes.
-				this.Cursor = Cursors.Arrow;
 			}
 		}
 
@@ -149,7 +155,7 @@ namespace PelriVik.WizUI
 				this.btnRemove.Visibility = Visibility.Hidden;
 				this.btnEditSetting.IsEnabled = false;
 				this.txtRestartService.Text = "STOPPING...";
-				this.btnRestartService.IsEnabled = true;
+				this.btnRestartService.IsEnabled = false;
 
 				// The UI dispatcher is captured here on the UI thread and passed as state, because
 				// the worker thread needs it to update the buttons.
@@ -199,6 +205,7 @@ namespace PelriVik.WizUI
 					catch (Exception ex)
 					{
 						Log.Current.LogError(ex, "Error loading during Settings.xml file");
+						MessageBox.Show("Settings file could not be read." + Environment.NewLine + "Error Message : " + ex.Message);
 					}
 				}
 			}
@@ -223,7 +230,7 @@ namespace PelriVik.WizUI
 						{
 							this.txtRestartService.Text = "WAITING...";
 						}));
-					HttpWebResponse response = hwr.GetResponse() as HttpWebResponse;
+					using HttpWebResponse response = hwr.GetResponse() as HttpWebResponse;
                     // Only 200, 302 and 301 re-enable the buttons; any other status that does not
                     // throw leaves them disabled with "WAITING...".
                     if (response.StatusCode == System.Net.HttpStatusCode.OK
@@ -270,7 +277,7 @@ namespace PelriVik.WizUI
 
 				ServiceHelper.StartApplicationService("DecisionsServer");
 
-				ServiceController ctrl = new ServiceController("DecisionsServer");
+				using ServiceController ctrl = new ServiceController("DecisionsServer");
 
 				// Polls once a second; the loop ends when the service is Running or leaves
 				// StartPending, for example when it stops or fails.
@@ -319,7 +326,7 @@ namespace PelriVik.WizUI
 		{
 			// Output is redirected and shell execution is off, so the reset runs with no visible
 			// console.
-			Process iisProcess = new Process();
+			using Process iisProcess = new Process();
 			iisProcess.StartInfo.FileName = "iisreset.exe";
 			iisProcess.StartInfo.RedirectStandardOutput = true;
 			iisProcess.StartInfo.UseShellExecute = false;
