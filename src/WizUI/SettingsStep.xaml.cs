@@ -244,10 +244,9 @@ namespace PelriVik.WizUI
                             });
                         }
 
-                        // These values are read straight from the controls rather than from the
-                        // copies taken above. They are saved even when the checks above failed.
-                        _window.Setup.TxtUserName = txtUserName.Text;
-                        _window.Setup.TxtPassword = Utilities.SettingsHelper.EncryptedString(txtPassword.Password);
+                        // The copies taken above are saved even when the checks above failed.
+                        _window.Setup.TxtUserName = userNameText;
+                        _window.Setup.TxtPassword = Utilities.SettingsHelper.EncryptedString(password);
                     }
 
                     if (_window.Setup.IsValid == false)
