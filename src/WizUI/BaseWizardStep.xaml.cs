@@ -8,7 +8,7 @@ namespace PelriVik.WizUI
 {
     /// <summary>
     /// Base for wizard steps: StartWork runs DoWork on a BackgroundWorker, and OnCompleteWork
-    /// advances the window only if hasStepCompleted is still true.
+    /// advances the window only if hasStepCompleted is still true and DoWork did not throw.
     /// </summary>
     public class BaseWizardStep : UserControl, IWizardStep
     {
@@ -98,8 +98,10 @@ namespace PelriVik.WizUI
         public virtual void OnCompleteWork(object sender, RunWorkerCompletedEventArgs e)
         {
             // Runs on the UI thread, as RunWorkerCompleted is raised on the thread that called
-            // RunWorkerAsync.
-            if (hasStepCompleted)
+            // RunWorkerAsync. An exception from DoWork is shown and keeps the wizard on this step.
+            if (e.Error != null)
+                MessageBox.Show(e.Error.Message, "Error");
+            else if (hasStepCompleted)
             {
                 if(_window.CurrentStep is IAfterStepCompleted)
                     (_window.CurrentStep as IAfterStepCompleted).AfterStepCompleted();
