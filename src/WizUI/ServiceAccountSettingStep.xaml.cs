@@ -76,9 +76,9 @@ namespace PelriVik.WizUI
                     txtServiceAccountPassword.Password = null; // reset to default
                 }
 
-                // Runs on both branches, so Setup always gets the current box value, which is
-                // empty for the local system account.
-                _window.Setup.TxtServiceAccountPassword = txtServiceAccountPassword.Password;
+                // Runs on both branches, so Setup always gets the current box value, encrypted as
+                // Setup holds it, which is empty for the local system account.
+                _window.Setup.TxtServiceAccountPassword = SettingsHelper.EncryptedString(txtServiceAccountPassword.Password);
             });
         }
 
