@@ -155,8 +155,8 @@ namespace PelriVik.WizUI
             Log.Current.LogDebug("writting HttpsCertificatePath info into settings.xml");
             PelriVik.Utilities.SettingsHelper.WriteStringNode(xdoc, "/Settings/HttpsCertificatePath", _window.Setup.HttpsCertificatePath);
             Log.Current.LogDebug("writting HttpsCertificatePassword info into settings.xml");
-            // The certificate password is written in the same form it is held in Setup.
-            PelriVik.Utilities.SettingsHelper.WriteStringNode(xdoc, "/Settings/HttpsCertificatePassword", _window.Setup.HttpsCertificatePassword);
+            // Setup holds the certificate password plain; the file gets it encrypted.
+            PelriVik.Utilities.SettingsHelper.WriteEncryptedStringNode(xdoc, "/Settings/HttpsCertificatePassword", _window.Setup.HttpsCertificatePassword);
             Log.Current.LogDebug("writing enable http to https redirection info into settings.xml");
             PelriVik.Utilities.SettingsHelper.WriteStringNode(xdoc, "/Settings/EnableHttpToHttpsRedirection", _window.Setup.EnableHttpToHttpsRedirection.ToString().ToLower());
             Log.Current.LogDebug("writing self hosting virtual directory name info into settings.xml");
@@ -174,7 +174,7 @@ namespace PelriVik.WizUI
             Log.Current.LogDebug("reading HttpsCertificatePath info from settings.xml");
             _window.Setup.HttpsCertificatePath = PelriVik.Utilities.SettingsHelper.ReadStringNode(nav, "/Settings/HttpsCertificatePath");
             Log.Current.LogDebug("reading HttpsCertificatePassword info from settings.xml");
-            _window.Setup.HttpsCertificatePassword = PelriVik.Utilities.SettingsHelper.ReadStringNode(nav, "/Settings/HttpsCertificatePassword");
+            _window.Setup.HttpsCertificatePassword = PelriVik.Utilities.SettingsHelper.ReadDencryptedStringNode(nav, "/Settings/HttpsCertificatePassword");
             Log.Current.LogDebug("reading EnableHttp info from settings.xml");
             string EnableHttp = PelriVik.Utilities.SettingsHelper.ReadStringNode(nav, "/Settings/EnableHttp");
             Boolean enableHttp;
