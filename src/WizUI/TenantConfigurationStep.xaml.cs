@@ -155,7 +155,7 @@ namespace PelriVik.WizUI
             }
             {
                 Log.Current.LogDebug($"reading ControlInstanceURL info from settings.xml");
-                _window.Setup.ControlInstanceURL = SettingsHelper.ReadDencryptedStringNode(nav, @"/Settings/ControlInstanceURL");
+                _window.Setup.ControlInstanceURL = SettingsHelper.ReadStringNode(nav, @"/Settings/ControlInstanceURL");
             }
         }
 
