@@ -456,23 +456,11 @@ namespace PelriVik.WizUI
 
                     _window.Setup.TxtDBServer = builder.DataSource;
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
-                    if (ex is SqlException)
-                    {
-                        var sqlEx = ex as SqlException;
-
-                        // On a SqlException the server name it reports is used, and "(local)" when
-                        // it reports none.
-                        if (string.IsNullOrEmpty(sqlEx.Server))
-                            _window.Setup.TxtDBServer = "(local)";
-                        else
-                            _window.Setup.TxtDBServer = sqlEx.Server;
-                    }
-                    else
-                    {
-                        _window.Setup.TxtDBServer = "(local)";
-                    }
+                    // A SqlException names the SQLEXPRESS instance that did not open, so every
+                    // failure keeps the plain local server.
+                    _window.Setup.TxtDBServer = "(local)";
                 }
             });
         }
