@@ -214,6 +214,11 @@ namespace PelriVik.WizUI
 
         public void BeforeShow()
         {
+			// The page may be shown again, so the lists are emptied before they are refilled.
+			grdWebsite.Children.Clear();
+			grdWebsite.RowDefinitions.Clear();
+			grdAppPool.Children.Clear();
+			grdAppPool.RowDefinitions.Clear();
 			//Method to populate available sites present in IIS manager
 			//in Site Name section of Web Application settings
 			PopulateIISSites();
