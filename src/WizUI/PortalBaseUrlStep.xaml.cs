@@ -209,7 +209,8 @@ namespace PelriVik.WizUI
         public int DefaultHttpsPort { get; set; }
         private void installOnRoot_Checked(object sender, RoutedEventArgs e)
         {
-            var url = new Uri(_window.Setup.TxtBaseUrl);
+            if (!Uri.TryCreate(_window.Setup.TxtBaseUrl, UriKind.Absolute, out Uri url))
+                return;
             txtBaseUrl.Text = $"{url.Scheme}://{url.Host}";
         }
 
@@ -245,8 +246,8 @@ namespace PelriVik.WizUI
         }
 
         /// <summary>
-        /// Ensures a base URL exists before it is parsed, so new Uri below does not fail on an
-        /// empty value.
+        /// Ensures a base URL exists before it is parsed; a stored URL that does not parse, such as
+        /// an invalid one kept by DoWork, leaves the port and domain name as they are.
         /// </summary>
         public void BeforeShow()
         {
@@ -256,10 +257,10 @@ namespace PelriVik.WizUI
             // At least one protocol stays enabled: with HTTPS off, HTTP is forced on.
             if(!_window.Setup.EnableHttps)
                 _window.Setup.EnableHttp = true;
-            var url = new Uri(_window.Setup.TxtBaseUrl);
-            if (_window.Setup.HostingType == HostingOptions.IISHosting && _window.Setup.EnableHttp && _window.Setup.HttpPort == 0)
+            Uri.TryCreate(_window.Setup.TxtBaseUrl, UriKind.Absolute, out Uri url);
+            if (url != null && _window.Setup.HostingType == HostingOptions.IISHosting && _window.Setup.EnableHttp && _window.Setup.HttpPort == 0)
                 _window.Setup.HttpPort = url.Port;
-            if(_window.Setup.HostingType == HostingOptions.SelfHosting)
+            if(url != null && _window.Setup.HostingType == HostingOptions.SelfHosting)
             {               
                 // Self-hosting starts with the domain name taken from the host of the stored URL.
                 domainName = url.Host;
