@@ -251,13 +251,13 @@ namespace PelriVik.WizUI
 
             base.Dispatcher.Invoke(new System.Action(() =>
             {
+                password = txtPassword.Password;
                 var result = IsValidationFailed();
 
                 if (result) hasStepCompleted = false;
                 else
                 {
                     ReValidateControls();
-                    password = txtPassword.Password;
                 }
             }));
 
@@ -269,8 +269,7 @@ namespace PelriVik.WizUI
                 hasStepCompleted = false;
             }
 
-            // This runs even when validation failed, so an empty password can overwrite the stored
-            // one.
+            // This runs even when validation failed, storing the password as entered.
             _window.Setup.TxtEmailServerPassword = password;
         }
 
