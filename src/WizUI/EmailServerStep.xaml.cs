@@ -57,7 +57,7 @@ namespace PelriVik.WizUI
             get { return "E-mail Server"; }
         }
 
-        Regex emailAddressRegex = new Regex(@"^([\w\.\-]+)@([\w\-]+)((\.(\w){2,3})+)$");
+        Regex emailAddressRegex = new Regex(@"^([\w\.\-]+)@([\w\-]+)((\.(\w){2,})+)$");
         /// <summary>
         /// Matches any text that holds a non-digit; AllowNumbers uses it to reject typed input, so
         /// the port box takes digits only.
