@@ -375,8 +375,8 @@ namespace PelriVik.WizUI
 
         private void CheckEmailAddressPresent()
         {
-            //Disable button if email address is blank.
-            if (string.IsNullOrEmpty(txtTestAddress.Text))
+            //Disable button if email address is blank or implicit SSL, which cannot be tested, is on.
+            if (string.IsNullOrEmpty(txtTestAddress.Text) || chkUseImplicitSSL.IsChecked == true)
             {
                 btnTestEmail.IsEnabled = false;
             }
