@@ -160,8 +160,8 @@ namespace PelriVik.WizUI
                         fromAddress = "admin@mailhost.example";
                     }
 
-                    MailMessage mm = new MailMessage(fromAddress, toAddress);
-                    SmtpClient sc = new SmtpClient();
+                    using MailMessage mm = new MailMessage(fromAddress, toAddress);
+                    using SmtpClient sc = new SmtpClient();
                     sc.Port = port;
                     sc.DeliveryMethod = SmtpDeliveryMethod.Network;
                     sc.UseDefaultCredentials = useDefaultCreds;
