@@ -51,6 +51,8 @@ namespace PelriVik.WizUI
         private void txtBaseUrl_RemoveTrailingSlashes(object sender, RoutedEventArgs e)
         {
             baseUrl = txtBaseUrl.Text.Trim('/');
+            // SetCurrentValue keeps the box's binding to Setup; DoWork reads the trimmed text.
+            txtBaseUrl.SetCurrentValue(TextBox.TextProperty, baseUrl);
         }
 
        /// <summary>
