@@ -213,21 +213,18 @@ namespace PelriVik.WizUI
         /// </summary>
         private void ReValidateControls()
         {
-            // The list is built once, from the connection type checked on the first call; a later
-            // switch between Basic and Custom does not change which fields are revalidated.
-            if (bindingsToUpdate == null)
-            {
-                bindingsToUpdate = new List<System.Windows.Data.BindingExpression>();
+            // The list is built on each call, from the connection type checked now, so a switch
+            // between Basic and Custom changes which fields are revalidated.
+            bindingsToUpdate = new List<System.Windows.Data.BindingExpression>();
 
-                if (radioCustomConnection.IsChecked == false)
-                {
-                    bindingsToUpdate.Add(txtDBDatabase.GetBindingExpression(TextBox.TextProperty));
-                    bindingsToUpdate.Add(txtDBServer.GetBindingExpression(TextBox.TextProperty));
-                    bindingsToUpdate.Add(txtUserID.GetBindingExpression(TextBox.TextProperty));
-                }
-                else
-                    bindingsToUpdate.Add(txtCustomConnectionString.GetBindingExpression(TextBox.TextProperty));
+            if (radioCustomConnection.IsChecked == false)
+            {
+                bindingsToUpdate.Add(txtDBDatabase.GetBindingExpression(TextBox.TextProperty));
+                bindingsToUpdate.Add(txtDBServer.GetBindingExpression(TextBox.TextProperty));
+                bindingsToUpdate.Add(txtUserID.GetBindingExpression(TextBox.TextProperty));
             }
+            else
+                bindingsToUpdate.Add(txtCustomConnectionString.GetBindingExpression(TextBox.TextProperty));
 
             if (bindingsToUpdate.Count > 0)
             {
