@@ -57,7 +57,7 @@ namespace PelriVik.WizUI
             get { return "E-mail Server"; }
         }
 
-        Regex emailAddressRegex = new Regex(@"^([\w\.\-]+)@([\w\-]+)((\.(\w){2,3})+)$");
+        Regex emailAddressRegex = new Regex(@"^([\w\.\-]+)@([\w\-]+)((\.(\w){2,})+)$");
         /// <summary>
         /// Matches any text that holds a non-digit; AllowNumbers uses it to reject typed input, so
         /// the port box takes digits only.
@@ -160,8 +160,8 @@ namespace PelriVik.WizUI
                         fromAddress = "admin@mailhost.example";
                     }
 
-                    MailMessage mm = new MailMessage(fromAddress, toAddress);
-                    SmtpClient sc = new SmtpClient();
+                    using MailMessage mm = new MailMessage(fromAddress, toAddress);
+                    using SmtpClient sc = new SmtpClient();
                     sc.Port = port;
                     sc.DeliveryMethod = SmtpDeliveryMethod.Network;
                     sc.UseDefaultCredentials = useDefaultCreds;
@@ -251,13 +251,13 @@ namespace PelriVik.WizUI
 
             base.Dispatcher.Invoke(new System.Action(() =>
             {
+                password = txtPassword.Password;
                 var result = IsValidationFailed();
 
                 if (result) hasStepCompleted = false;
                 else
                 {
                     ReValidateControls();
-                    password = txtPassword.Password;
                 }
             }));
 
@@ -269,8 +269,7 @@ namespace PelriVik.WizUI
                 hasStepCompleted = false;
             }
 
-            // This runs even when validation failed, so an empty password can overwrite the stored
-            // one.
+            // This runs even when validation failed, storing the password as entered.
             _window.Setup.TxtEmailServerPassword = password;
         }
 
@@ -376,8 +375,8 @@ namespace PelriVik.WizUI
 
         private void CheckEmailAddressPresent()
         {
-            //Disable button if email address is blank.
-            if (string.IsNullOrEmpty(txtTestAddress.Text))
+            //Disable button if email address is blank or implicit SSL, which cannot be tested, is on.
+            if (string.IsNullOrEmpty(txtTestAddress.Text) || chkUseImplicitSSL.IsChecked == true)
             {
                 btnTestEmail.IsEnabled = false;
             }

@@ -51,6 +51,8 @@ namespace PelriVik.WizUI
         private void txtBaseUrl_RemoveTrailingSlashes(object sender, RoutedEventArgs e)
         {
             baseUrl = txtBaseUrl.Text.Trim('/');
+            // SetCurrentValue keeps the box's binding to Setup; DoWork reads the trimmed text.
+            txtBaseUrl.SetCurrentValue(TextBox.TextProperty, baseUrl);
         }
 
        /// <summary>
@@ -155,8 +157,8 @@ namespace PelriVik.WizUI
             Log.Current.LogDebug("writting HttpsCertificatePath info into settings.xml");
             PelriVik.Utilities.SettingsHelper.WriteStringNode(xdoc, "/Settings/HttpsCertificatePath", _window.Setup.HttpsCertificatePath);
             Log.Current.LogDebug("writting HttpsCertificatePassword info into settings.xml");
-            // The certificate password is written in the same form it is held in Setup.
-            PelriVik.Utilities.SettingsHelper.WriteStringNode(xdoc, "/Settings/HttpsCertificatePassword", _window.Setup.HttpsCertificatePassword);
+            // Setup holds the certificate password plain; the file gets it encrypted.
+            PelriVik.Utilities.SettingsHelper.WriteEncryptedStringNode(xdoc, "/Settings/HttpsCertificatePassword", _window.Setup.HttpsCertificatePassword);
             Log.Current.LogDebug("writing enable http to https redirection info into settings.xml");
             PelriVik.Utilities.SettingsHelper.WriteStringNode(xdoc, "/Settings/EnableHttpToHttpsRedirection", _window.Setup.EnableHttpToHttpsRedirection.ToString().ToLower());
             Log.Current.LogDebug("writing self hosting virtual directory name info into settings.xml");
@@ -174,7 +176,7 @@ namespace PelriVik.WizUI
             Log.Current.LogDebug("reading HttpsCertificatePath info from settings.xml");
             _window.Setup.HttpsCertificatePath = PelriVik.Utilities.SettingsHelper.ReadStringNode(nav, "/Settings/HttpsCertificatePath");
             Log.Current.LogDebug("reading HttpsCertificatePassword info from settings.xml");
-            _window.Setup.HttpsCertificatePassword = PelriVik.Utilities.SettingsHelper.ReadStringNode(nav, "/Settings/HttpsCertificatePassword");
+            _window.Setup.HttpsCertificatePassword = PelriVik.Utilities.SettingsHelper.ReadDencryptedStringNode(nav, "/Settings/HttpsCertificatePassword");
             Log.Current.LogDebug("reading EnableHttp info from settings.xml");
             string EnableHttp = PelriVik.Utilities.SettingsHelper.ReadStringNode(nav, "/Settings/EnableHttp");
             Boolean enableHttp;
@@ -209,7 +211,8 @@ namespace PelriVik.WizUI
         public int DefaultHttpsPort { get; set; }
         private void installOnRoot_Checked(object sender, RoutedEventArgs e)
         {
-            var url = new Uri(_window.Setup.TxtBaseUrl);
+            if (!Uri.TryCreate(_window.Setup.TxtBaseUrl, UriKind.Absolute, out Uri url))
+                return;
             txtBaseUrl.Text = $"{url.Scheme}://{url.Host}";
         }
 
@@ -245,8 +248,8 @@ namespace PelriVik.WizUI
         }
 
         /// <summary>
-        /// Ensures a base URL exists before it is parsed, so new Uri below does not fail on an
-        /// empty value.
+        /// Ensures a base URL exists before it is parsed; a stored URL that does not parse, such as
+        /// an invalid one kept by DoWork, leaves the port and domain name as they are.
         /// </summary>
         public void BeforeShow()
         {
@@ -256,10 +259,10 @@ namespace PelriVik.WizUI
             // At least one protocol stays enabled: with HTTPS off, HTTP is forced on.
             if(!_window.Setup.EnableHttps)
                 _window.Setup.EnableHttp = true;
-            var url = new Uri(_window.Setup.TxtBaseUrl);
-            if (_window.Setup.HostingType == HostingOptions.IISHosting && _window.Setup.EnableHttp && _window.Setup.HttpPort == 0)
+            Uri.TryCreate(_window.Setup.TxtBaseUrl, UriKind.Absolute, out Uri url);
+            if (url != null && _window.Setup.HostingType == HostingOptions.IISHosting && _window.Setup.EnableHttp && _window.Setup.HttpPort == 0)
                 _window.Setup.HttpPort = url.Port;
-            if(_window.Setup.HostingType == HostingOptions.SelfHosting)
+            if(url != null && _window.Setup.HostingType == HostingOptions.SelfHosting)
             {               
                 // Self-hosting starts with the domain name taken from the host of the stored URL.
                 domainName = url.Host;
