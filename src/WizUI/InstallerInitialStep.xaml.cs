@@ -221,7 +221,7 @@ namespace PelriVik.WizUI
 			{
 				// iisreset must finish before the site is probed.
 				DoIISReset();
-				HttpWebRequest hwr = this._window.Setup.GetHttpWebRequest(this._window.Setup.TxtBaseUrl) ?? throw new UriFormatException("Invalid URL " + this._window.Setup.TxtBaseUrl);
+				HttpWebRequest hwr = this._window.Setup.GetHttpWebRequest(this._window.Setup.TxtBaseUrl);
 				if (hwr != null)
 				{
 					// 900000 ms is 15 minutes, to allow for a slow first load after the reset.
@@ -248,6 +248,8 @@ namespace PelriVik.WizUI
 							}));
 					}
 				}
+				else
+					throw new UriFormatException("Invalid URL " + this._window.Setup.TxtBaseUrl);
 			}
 			catch (Exception ex)
 			{
