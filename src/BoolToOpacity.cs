@@ -15,8 +15,7 @@ namespace PelriVik
         public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
             // Any nonzero opacity, even 0.5, converts back to true.
-            float num = (float)value;
-            return num == 0f ? false : true;
+            return (float)value != 0f;
         }
 
     }

@@ -1,4 +1,3 @@
-using PelriVik;
 using System;
 
 namespace PelriVik

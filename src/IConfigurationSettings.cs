@@ -1,5 +1,3 @@
-using PelriVik;
-
 namespace PelriVik
 {
     /// <summary>

@@ -1,4 +1,3 @@
-using PelriVik;
 using System;
 using System.IO;
 using System.Reflection;
