@@ -15,11 +15,11 @@ namespace PelriVik
         /// </summary>
         public override TaskStatus DoCheck()
         {
-            var RegOutput = Registry.GetValue($"HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\InetStp\\Components",
+            var webSocketsFlag = Registry.GetValue(RegistryProperties.ComponentsKeyName,
             "WebSockets", null);
             // A missing or zero registry value is treated as disabled, so the check warns rather
             // than fails.
-            if (RegOutput == null || (int)RegOutput < 1) 
+            if (webSocketsFlag == null || (int)webSocketsFlag < 1) 
             {
                 // Title and link properties are changed on the dispatcher thread, while the status
                 // is returned right away.
@@ -28,7 +28,7 @@ namespace PelriVik
                     IsLink = true;
                     LinkAddress = "https://docs.microsoft.com/en-us/iis/get-started/whats-new-in-iis-8/iis-80-websocket-protocol-support#step-by-step-instructions";
                 });
-                FailedDescription = $"Web Socket Protocol";
+                FailedDescription = "Web Socket Protocol";
                 return TaskStatus.Warning;
             }
             return TaskStatus.Success;
