@@ -27,7 +27,6 @@ namespace PelriVik
             // FailedDescription is reset inside InternalDoCheck, so a re-run never shows text left
             // from a previous failure.
             var status = InternalDoCheck();
-            string res = string.Format("IIS {0} {1}", status, FailedDescription);
             if (!SENTTOTATS)
             {
                 SENTTOTATS = true;
