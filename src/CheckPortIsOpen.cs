@@ -75,8 +75,6 @@ namespace PelriVik
         /// </summary>
         private bool PortInUse(int port)
         {
-            bool isAvailable = false;
-
             // Evaluate current system tcp listeners. This is the same information provided
             // by the netstat command line application, just in .Net strongly-typed object
             // form.  We will look through the list and report whether the port is
@@ -84,9 +82,7 @@ namespace PelriVik
             IPGlobalProperties ipGlobalProperties = IPGlobalProperties.GetIPGlobalProperties();
             IPEndPoint[] ipEndPoints = ipGlobalProperties.GetActiveTcpListeners();
 
-            isAvailable = ipEndPoints.Any(t => t.Port == port);
-            
-            return isAvailable;
+            return ipEndPoints.Any(t => t.Port == port);
         }
     }
 }
