@@ -10,7 +10,6 @@ namespace PelriVik
     /// </summary>
     public class PostgresDBCheckTask : CheckTask
     {
-        private string error = null;
         private bool skipCheck = false;
         private string _connStr = "";
         private TaskStatus status = TaskStatus.Success;
@@ -35,8 +34,6 @@ namespace PelriVik
             if (string.IsNullOrEmpty(_connStr))
                 return TaskStatus.Failed;
 
-            string check = _connStr.ToLower();
-            
             TestConnectionDirectly();
 
             return status;
@@ -47,7 +44,6 @@ namespace PelriVik
             string sql;
 
             string databaseVersion = "";
-            string version = "";
             string majVersion = "";
 
             sql = "SELECT version();";
@@ -63,7 +59,6 @@ namespace PelriVik
                 conn.Open();
                 using var command = new NpgsqlCommand(sql, conn);
                 databaseVersion = command.ExecuteScalar().ToString();
-                version = databaseVersion;
                 // Only text before the first dot is tested, e.g. "PostgreSQL 12.4 on x86_64" gives
                 // "PostgreSQL 12".
                 var dotIndex = databaseVersion.IndexOf('.');
@@ -86,8 +81,7 @@ namespace PelriVik
             catch (Exception exc)
             {
                 // Any connection or query error fails the check and shows the exception message.
-                error = exc.Message;
-                FailedDescription = error;
+                FailedDescription = exc.Message;
                 status = TaskStatus.Failed;
             }
         }
