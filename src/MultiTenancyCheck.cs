@@ -10,10 +10,10 @@ namespace PelriVik
     {
         string connectionString;
         bool hasDatabaseAlreadyExists;
-        public MultiTenancyCheck(string connString, bool hasDatabasePrsent) : base("Multi Tenancy Check")
+        public MultiTenancyCheck(string connString, bool hasDatabasePresent) : base("Multi Tenancy Check")
         {
             connectionString = connString;
-            hasDatabaseAlreadyExists = hasDatabasePrsent;
+            hasDatabaseAlreadyExists = hasDatabasePresent;
         }
 
         public override TaskStatus DoCheck()
