@@ -635,7 +635,7 @@ namespace PelriVik
                 if (!string.IsNullOrEmpty(TxtExistingKeyFile))
                 {
                     reporter.ReportMessage("Restoring encryption keys from " + TxtExistingKeyFile + "...");
-                    File.Copy(TxtExistingKeyFile, Path.Combine(serverPath, "Keys.dat"), true);
+                    File.Copy(TxtExistingKeyFile, Path.Combine(serverPath, EncryptionKeys.ENCRYPTION_KEYS_FILE_NAME), true);
                 }
 
                 if (HostingType == HostingOptions.IISHosting)
