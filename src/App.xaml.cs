@@ -174,8 +174,8 @@ namespace PelriVik
                 MessageBoxResult messageResult = MessageBox.Show("Another instance of this setup is already running, Do you still want to start new installation", "Decision Installer", MessageBoxButton.OKCancel);
                 if (messageResult == MessageBoxResult.OK)
                 {
-                    MessageBoxResult messageResult1 = MessageBox.Show("Are you sure? This will terminate the existing setup", "Decision Installer", MessageBoxButton.OKCancel);
-                    if (messageResult1 == MessageBoxResult.OK)
+                    MessageBoxResult confirmResult = MessageBox.Show("Are you sure? This will terminate the existing setup", "Decision Installer", MessageBoxButton.OKCancel);
+                    if (confirmResult == MessageBoxResult.OK)
                     {
                         foreach (var process in installerProcess)
                         {
