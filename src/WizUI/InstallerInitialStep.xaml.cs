@@ -269,17 +269,17 @@ namespace PelriVik.WizUI
 			{
 				Dispatcher dispatcher = state as Dispatcher;
 				// The watcher is stopped before the server itself.
-				ServiceHelper.StopApplicationService(null, "DecisionsServerWatcher", "Decisions Server Watcher");
-				ServiceHelper.StopApplicationService(null, "DecisionsServer", "Decisions Server");
+				ServiceHelper.StopApplicationService(null, WizardSetup.WATCHER_SERVICE_NAME, WizardSetup.WATCHER_SERVICE_DISPLAY_NAME);
+				ServiceHelper.StopApplicationService(null, WizardSetup.SERVICE_NAME, WizardSetup.SERVICE_DISPLAY_NAME);
 				Thread.Sleep(1000);
 				dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
 					{
 						this.txtRestartService.Text = "STARTING...";
 					}));
 
-				ServiceHelper.StartApplicationService("DecisionsServer");
+				ServiceHelper.StartApplicationService(WizardSetup.SERVICE_NAME);
 
-				using ServiceController ctrl = new ServiceController("DecisionsServer");
+				using ServiceController ctrl = new ServiceController(WizardSetup.SERVICE_NAME);
 
 				// Polls once a second; the loop ends when the service is Running or leaves
 				// StartPending, for example when it stops or fails.
