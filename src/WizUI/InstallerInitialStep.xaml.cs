@@ -124,14 +124,14 @@ namespace PelriVik.WizUI
 		private void Setup_PropertyChanged(object sender, PropertyChangedEventArgs e)
 		{
 			this._window.InstallStepsSet = false;
-			string edPropertyName = e.PropertyName;
-			WizardSetup startObj = sender as WizardSetup;
+			string propertyName = e.PropertyName;
+			WizardSetup setup = sender as WizardSetup;
 			// Matches the property name and the message text exactly; any other wording never
 			// triggers the reset.
-			if (edPropertyName == "InstallMessage")
+			if (propertyName == "InstallMessage")
 			{
-				string edMessText = startObj.InstallMessage;
-				if (edMessText == "Uninstall Completed")
+				string message = setup.InstallMessage;
+				if (message == "Uninstall Completed")
 				{
 					// Only an InstallCustom run resets the screen here; other install types ignore
 					// the completion message.
