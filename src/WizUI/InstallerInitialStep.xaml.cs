@@ -131,7 +131,7 @@ namespace PelriVik.WizUI
 			if (propertyName == "InstallMessage")
 			{
 				string message = setup.InstallMessage;
-				if (message == "Uninstall Completed")
+				if (message == WizardSetup.UNINSTALL_COMPLETED_MESSAGE)
 				{
 					// Only an InstallCustom run resets the screen here; other install types ignore
 					// the completion message.
