@@ -83,7 +83,7 @@ namespace PelriVik.WizUI
 				cbChangeSettings.Visibility = Visibility.Collapsed;
 				// Uninstall runs off the UI thread, so control updates must be marshalled back
 				// through the Dispatcher.
-				Task t = Task.Run(() =>
+				Task.Run(() =>
 				{
 					try
 					{
