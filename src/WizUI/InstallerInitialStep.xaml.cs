@@ -181,13 +181,11 @@ namespace PelriVik.WizUI
 				if (File.Exists(settingFilePath)) {
 					try
 					{
-						string pathToFramework = WizardSetup.GetDecisionsServerBinariesPath();
-						var frameworkPath = Path.Combine(pathToFramework, "DecisionsFramework.dll");
+						var frameworkPath = Path.Combine(WizardSetup.GetDecisionsServerBinariesPath(), "DecisionsFramework.dll");
 
 						// The framework assembly is loaded from its bytes so the settings type
 						// matches the installed server binaries.
-						var assemblyFramework = File.ReadAllBytes(frameworkPath);
-						var assembly = System.Reflection.Assembly.Load(assemblyFramework);
+						var assembly = System.Reflection.Assembly.Load(File.ReadAllBytes(frameworkPath));
 						var settingsObject = SettingsHelper.ReadSettingFile(settingFilePath, assembly);
 
 						if (settingsObject != null)
