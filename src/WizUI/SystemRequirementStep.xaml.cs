@@ -241,14 +241,14 @@ namespace PelriVik.WizUI
             bool bOk = true;
             _fail = false;
             _warn = false;
-            int warninngs = 0;
+            int warnings = 0;
             int errors = 0;
             foreach (Task task in Tasks)
             {
                 if (task.Status == TaskStatus.Failed)
                     errors++;
                 if (task.Status == TaskStatus.Warning)
-                    warninngs++;
+                    warnings++;
                 _warn |= task.Status == TaskStatus.Warning;
                 _fail |= task.Status == TaskStatus.Failed;
                 bOk &= task.Status != TaskStatus.Waiting;
@@ -259,8 +259,8 @@ namespace PelriVik.WizUI
             #region Information
 
             tbErrors.Text = "Errors: " + errors;
-            tbWarnings.Text = "Warnings: " + warninngs;
-            tbWarningsSuccess.Text = "Warnings: " + warninngs;
+            tbWarnings.Text = "Warnings: " + warnings;
+            tbWarningsSuccess.Text = "Warnings: " + warnings;
 
             #endregion
             if (bOk && !_fail)
