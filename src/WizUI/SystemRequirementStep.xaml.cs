@@ -23,10 +23,9 @@ namespace PelriVik.WizUI
         private ObservableCollection<CheckTask> _tasks;
         private int taskIndex;
         /// <summary>
-        /// Despite the name, this flags that the first check has been started, so dt_Tick begins it
-        /// only once per run.
+        /// Flags that the first check has been started, so dt_Tick begins it only once per run.
         /// </summary>
-        private bool taskComplete;
+        private bool firstTaskStarted;
         private DispatcherTimer _timer;
         private bool _warn = false;
         private bool _fail = false;
@@ -86,7 +85,7 @@ namespace PelriVik.WizUI
             _timer.Stop();
             _timer.IsEnabled = false;
             taskIndex = 0;
-            taskComplete = false;
+            firstTaskStarted = false;
             Tasks.Clear();
             Tasks.Add(new OsCheckTask());
             Tasks.Add(new RebootPendingTask());
@@ -211,9 +210,9 @@ namespace PelriVik.WizUI
         /// </summary>
         private void dt_Tick(object sender, EventArgs e)
         {
-            if (!taskComplete)
+            if (!firstTaskStarted)
             {
-                taskComplete = true;
+                firstTaskStarted = true;
                 Tasks[taskIndex].BeginCheck();
             }
 
