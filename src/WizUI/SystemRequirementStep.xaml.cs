@@ -131,8 +131,7 @@ namespace PelriVik.WizUI
             }
             else if (_window.Setup.HostingType == HostingOptions.IISHosting)
             {
-                string domainName = _window.Setup.GetDomainNameFromBaseUrl();
-                Tasks.Add(new CheckDomainIsReachable(domainName));
+                Tasks.Add(new CheckDomainIsReachable(_window.Setup.GetDomainNameFromBaseUrl()));
 
                 string vdn = _window.Setup.GetVirtualDirectoryName();
                 
