@@ -368,7 +368,7 @@ namespace PelriVik.WizUI
             }
         }
 
-        private void TextChanged(object Sender, TextChangedEventArgs e)
+        private void TextChanged(object sender, TextChangedEventArgs e)
         {
             CheckEmailAddressPresent();
         }
