@@ -252,9 +252,7 @@ namespace PelriVik.WizUI
             base.Dispatcher.Invoke(new System.Action(() =>
             {
                 password = txtPassword.Password;
-                var result = IsValidationFailed();
-
-                if (result) hasStepCompleted = false;
+                if (IsValidationFailed()) hasStepCompleted = false;
                 else
                 {
                     ReValidateControls();
