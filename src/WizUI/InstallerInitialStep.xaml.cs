@@ -83,7 +83,7 @@ namespace PelriVik.WizUI
 				cbChangeSettings.Visibility = Visibility.Collapsed;
 				// Uninstall runs off the UI thread, so control updates must be marshalled back
 				// through the Dispatcher.
-				Task t = Task.Run(() =>
+				Task.Run(() =>
 				{
 					try
 					{
@@ -124,14 +124,14 @@ namespace PelriVik.WizUI
 		private void Setup_PropertyChanged(object sender, PropertyChangedEventArgs e)
 		{
 			this._window.InstallStepsSet = false;
-			string edPropertyName = e.PropertyName;
-			WizardSetup startObj = sender as WizardSetup;
+			string propertyName = e.PropertyName;
+			WizardSetup setup = sender as WizardSetup;
 			// Matches the property name and the message text exactly; any other wording never
 			// triggers the reset.
-			if (edPropertyName == "InstallMessage")
+			if (propertyName == "InstallMessage")
 			{
-				string edMessText = startObj.InstallMessage;
-				if (edMessText == "Uninstall Completed")
+				string message = setup.InstallMessage;
+				if (message == WizardSetup.UNINSTALL_COMPLETED_MESSAGE)
 				{
 					// Only an InstallCustom run resets the screen here; other install types ignore
 					// the completion message.
@@ -181,13 +181,11 @@ namespace PelriVik.WizUI
 				if (File.Exists(settingFilePath)) {
 					try
 					{
-						string pathToFramework = WizardSetup.GetDecisionsServerBinariesPath();
-						var frameworkPath = Path.Combine(pathToFramework, "DecisionsFramework.dll");
+						var frameworkPath = Path.Combine(WizardSetup.GetDecisionsServerBinariesPath(), "DecisionsFramework.dll");
 
 						// The framework assembly is loaded from its bytes so the settings type
 						// matches the installed server binaries.
-						var assemblyFramework = File.ReadAllBytes(frameworkPath);
-						var assembly = System.Reflection.Assembly.Load(assemblyFramework);
+						var assembly = System.Reflection.Assembly.Load(File.ReadAllBytes(frameworkPath));
 						var settingsObject = SettingsHelper.ReadSettingFile(settingFilePath, assembly);
 
 						if (settingsObject != null)
@@ -269,17 +267,17 @@ namespace PelriVik.WizUI
 			{
 				Dispatcher dispatcher = state as Dispatcher;
 				// The watcher is stopped before the server itself.
-				ServiceHelper.StopApplicationService(null, "DecisionsServerWatcher", "Decisions Server Watcher");
-				ServiceHelper.StopApplicationService(null, "DecisionsServer", "Decisions Server");
+				ServiceHelper.StopApplicationService(null, WizardSetup.WATCHER_SERVICE_NAME, WizardSetup.WATCHER_SERVICE_DISPLAY_NAME);
+				ServiceHelper.StopApplicationService(null, WizardSetup.SERVICE_NAME, WizardSetup.SERVICE_DISPLAY_NAME);
 				Thread.Sleep(1000);
 				dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
 					{
 						this.txtRestartService.Text = "STARTING...";
 					}));
 
-				ServiceHelper.StartApplicationService("DecisionsServer");
+				ServiceHelper.StartApplicationService(WizardSetup.SERVICE_NAME);
 
-				using ServiceController ctrl = new ServiceController("DecisionsServer");
+				using ServiceController ctrl = new ServiceController(WizardSetup.SERVICE_NAME);
 
 				// Polls once a second; the loop ends when the service is Running or leaves
 				// StartPending, for example when it stops or fails.

@@ -23,10 +23,9 @@ namespace PelriVik.WizUI
         private ObservableCollection<CheckTask> _tasks;
         private int taskIndex;
         /// <summary>
-        /// Despite the name, this flags that the first check has been started, so dt_Tick begins it
-        /// only once per run.
+        /// Flags that the first check has been started, so dt_Tick begins it only once per run.
         /// </summary>
-        private bool taskComplete;
+        private bool firstTaskStarted;
         private DispatcherTimer _timer;
         private bool _warn = false;
         private bool _fail = false;
@@ -86,7 +85,7 @@ namespace PelriVik.WizUI
             _timer.Stop();
             _timer.IsEnabled = false;
             taskIndex = 0;
-            taskComplete = false;
+            firstTaskStarted = false;
             Tasks.Clear();
             Tasks.Add(new OsCheckTask());
             Tasks.Add(new RebootPendingTask());
@@ -132,8 +131,7 @@ namespace PelriVik.WizUI
             }
             else if (_window.Setup.HostingType == HostingOptions.IISHosting)
             {
-                string domainName = _window.Setup.GetDomainNameFromBaseUrl();
-                Tasks.Add(new CheckDomainIsReachable(domainName));
+                Tasks.Add(new CheckDomainIsReachable(_window.Setup.GetDomainNameFromBaseUrl()));
 
                 string vdn = _window.Setup.GetVirtualDirectoryName();
                 
@@ -211,9 +209,9 @@ namespace PelriVik.WizUI
         /// </summary>
         private void dt_Tick(object sender, EventArgs e)
         {
-            if (!taskComplete)
+            if (!firstTaskStarted)
             {
-                taskComplete = true;
+                firstTaskStarted = true;
                 Tasks[taskIndex].BeginCheck();
             }
 
@@ -241,14 +239,14 @@ namespace PelriVik.WizUI
             bool bOk = true;
             _fail = false;
             _warn = false;
-            int warninngs = 0;
+            int warnings = 0;
             int errors = 0;
             foreach (Task task in Tasks)
             {
                 if (task.Status == TaskStatus.Failed)
                     errors++;
                 if (task.Status == TaskStatus.Warning)
-                    warninngs++;
+                    warnings++;
                 _warn |= task.Status == TaskStatus.Warning;
                 _fail |= task.Status == TaskStatus.Failed;
                 bOk &= task.Status != TaskStatus.Waiting;
@@ -259,8 +257,8 @@ namespace PelriVik.WizUI
             #region Information
 
             tbErrors.Text = "Errors: " + errors;
-            tbWarnings.Text = "Warnings: " + warninngs;
-            tbWarningsSuccess.Text = "Warnings: " + warninngs;
+            tbWarnings.Text = "Warnings: " + warnings;
+            tbWarningsSuccess.Text = "Warnings: " + warnings;
 
             #endregion
             if (bOk && !_fail)
