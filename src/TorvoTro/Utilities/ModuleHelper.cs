@@ -1,4 +1,3 @@
-using TorvoTro;
 using System;
 using System.Collections.Generic;
 using System.IO;
