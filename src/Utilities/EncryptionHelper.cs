@@ -239,9 +239,7 @@ namespace PelriVik.Utilities
 
 				// Passing false selects PKCS#1 v1.5 padding. DecryptByteArray also passes false,
 				// and the two must stay in step.
-				byte[] outputBytes = encryptionSP.Encrypt(value, false);
-
-				return outputBytes;
+				return encryptionSP.Encrypt(value, false);
 			}
 			finally
 			{
