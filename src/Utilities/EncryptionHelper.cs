@@ -375,12 +375,12 @@ namespace PelriVik.Utilities
 		/// </summary>
 		private static byte[] SaltPassword(byte[] password, byte[] salt, byte[] IV, int passLength)
 		{
-			byte[] Salt = new byte[8];
-			Array.Copy(IV, Salt, Salt.Length);
+			byte[] ivPrefix = new byte[8];
+			Array.Copy(IV, ivPrefix, ivPrefix.Length);
 
 			PasswordDeriveBytes derive = new PasswordDeriveBytes(password, salt);
 			byte[] dKey = derive.CryptDeriveKey("TripleDES", "SHA1",   //use TripleDES to make sure the result is long enough
-															192, Salt);
+															192, ivPrefix);
 
 			byte[] returnValue = new byte[passLength];
 			if (dKey.Length >= passLength)
