@@ -108,8 +108,7 @@ namespace PelriVik.Utilities
 				using Process proc = Process.Start(processStartInfo);
 
 				// ReadToEnd blocks until the command closes its output.
-				string response = proc.StandardOutput.ReadToEnd();
-				return response;
+				return proc.StandardOutput.ReadToEnd();
 			}
 			catch (Exception ex)
 			{
