@@ -128,7 +128,7 @@ namespace PelriVik.Utilities
 			bool isInstalled = false;
 
 			// Only the WOW6432Node view is read. A missing key means false.
-			using var key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\WOW6432Node\Microsoft\Updates\.NET Core", false);
+			using var key = Registry.LocalMachine.OpenSubKey(Constants.ASP_NET_CORE_HOSTING_BUNDLE_KEY, false);
 			if (key != null)
 			{
 				string[] subKeyNames = key.GetSubKeyNames();
