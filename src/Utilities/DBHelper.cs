@@ -66,7 +66,7 @@ namespace PelriVik.Utilities
                 //check backups folder
                 var backupLocation = Path.Combine(path, "..", "installbackup");
                 // check if the key file exists in the decisions server path
-                if (File.Exists(Path.Combine(path, "Keys.dat")))
+                if (File.Exists(Path.Combine(path, EncryptionKeys.ENCRYPTION_KEYS_FILE_NAME)))
                 {
                     return false;
                 }
