@@ -104,8 +104,7 @@ namespace PelriVik.Utilities
             }
             else
             {
-                IDbConnection con = null;
-                con = setup.GetMSSQLConnection(false);
+                IDbConnection con = setup.GetMSSQLConnection(false);
 
                 // Types other than MSSQL, such as Azure, are tested by simply opening and closing
                 // a connection.
