@@ -194,16 +194,12 @@ namespace PelriVik.Utilities
         /// </summary>
         private static IDbConnection GetPostgresConnection(this WizardSetup setup, bool includeDatabase)
         {
-            var connectionString = setup.GetDBConnectionString(includeDatabase);
-
-            return new NpgsqlConnection(connectionString);
+            return new NpgsqlConnection(setup.GetDBConnectionString(includeDatabase));
         }
 
         private static IDbConnection GetMSSQLConnection(this WizardSetup setup, bool includeDatabase)
         {
-            var connectionString = setup.GetDBConnectionString(includeDatabase);
-
-            return new SqlConnection(connectionString);
+            return new SqlConnection(setup.GetDBConnectionString(includeDatabase));
         }
 
 		// Check if the full Text search is enabled for SQL server
