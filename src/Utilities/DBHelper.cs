@@ -244,9 +244,7 @@ namespace PelriVik.Utilities
                         // Ends every other session on the target database, excluding this one
                         // (@@SPId), so create or restore does not block on open connections. A
                         // failure is only logged.
-                        var createTablesCommand = "DECLARE @SQL varchar(max) SET @SQL = '' SELECT @SQL = @SQL + 'Kill ' + Convert(varchar, SPId) + ';' FROM MASTER..SysProcesses WHERE DBId = DB_ID(@DatabaseName) AND SPId <> @@SPId; EXEC(@SQL)";
-
-                        cmd.CommandText = createTablesCommand;
+                        cmd.CommandText = "DECLARE @SQL varchar(max) SET @SQL = '' SELECT @SQL = @SQL + 'Kill ' + Convert(varchar, SPId) + ';' FROM MASTER..SysProcesses WHERE DBId = DB_ID(@DatabaseName) AND SPId <> @@SPId; EXEC(@SQL)";
                         if (con.State == ConnectionState.Closed) { con.Open(); }
                         cmd.ExecuteNonQuery();
                     }
@@ -355,9 +353,7 @@ namespace PelriVik.Utilities
                     AddDatabaseNameParameter(cmd, setup.TxtDBDatabase);
                     try
                     {
-                        var createTablesCommand = "DECLARE @SQL varchar(max) SET @SQL = '' SELECT @SQL = @SQL + 'Kill ' + Convert(varchar, SPId) + ';' FROM MASTER..SysProcesses WHERE DBId = DB_ID(@DatabaseName) AND SPId <> @@SPId; EXEC(@SQL)";
-
-                        cmd.CommandText = createTablesCommand;
+                        cmd.CommandText = "DECLARE @SQL varchar(max) SET @SQL = '' SELECT @SQL = @SQL + 'Kill ' + Convert(varchar, SPId) + ';' FROM MASTER..SysProcesses WHERE DBId = DB_ID(@DatabaseName) AND SPId <> @@SPId; EXEC(@SQL)";
                         if (con.State == ConnectionState.Closed) { con.Open(); }
                         cmd.ExecuteNonQuery();
                     }
