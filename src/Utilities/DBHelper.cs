@@ -388,8 +388,7 @@ namespace PelriVik.Utilities
         /// </summary>
         public static bool CheckSQL2012Exists()
         {
-            var regView = RegistryView.Registry64;
-            using (var hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, regView))
+            using (var hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
             {
                 RegistryKey key;
                 key = hklm.OpenSubKey(@"SOFTWARE\Microsoft\Microsoft SQL Server\110", false);
@@ -399,8 +398,7 @@ namespace PelriVik.Utilities
 
         public static bool CheckSQL2012SQLLocalDBExists()
         {
-            var regView = RegistryView.Registry64;
-            using (var hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, regView))
+            using (var hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
             {
 
                 RegistryKey key;
