@@ -154,13 +154,13 @@ namespace PelriVik.Utilities
             string dbName;
             if (setup.DataBaseType == DataBaseType.POSTGRES)
             {
-                var con = new NpgsqlConnectionStringBuilder(connectionString);
-                dbName = con.Database;
+                var builder = new NpgsqlConnectionStringBuilder(connectionString);
+                dbName = builder.Database;
             }
             else
             {
-                var conString = new SqlConnectionStringBuilder(connectionString);
-                dbName = conString.InitialCatalog;
+                var builder = new SqlConnectionStringBuilder(connectionString);
+                dbName = builder.InitialCatalog;
             }
             return GetDBValidation(dbName);
         }
