@@ -167,9 +167,9 @@ namespace PelriVik.Utilities
 
         public static void ValidateConnectionString(string connectionString, WizardSetup setup)
         {
-            string valid = GetConnectionStringValidation(connectionString, setup);
-            if (!string.IsNullOrEmpty(valid))
-                throw new Exception(valid);
+            string error = GetConnectionStringValidation(connectionString, setup);
+            if (!string.IsNullOrEmpty(error))
+                throw new Exception(error);
         }
 
         #endregion
