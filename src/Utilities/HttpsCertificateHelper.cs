@@ -15,7 +15,7 @@ namespace PelriVik.Utilities
             {
                 // An empty array is reloaded on every access, so a store that failed to open or
                 // held nothing is retried each time.
-                if (certificates == null || certificates.Any() == false) { certificates = LoadCerificates(); }
+                if (certificates == null || certificates.Any() == false) { certificates = LoadCertificates(); }
                 return certificates;
             }
         }
@@ -23,7 +23,7 @@ namespace PelriVik.Utilities
         /// Opens the local machine personal store read-only; opening errors are logged and yield an
         /// empty array instead of throwing.
         /// </summary>
-        private static X509Certificate2[] LoadCerificates()
+        private static X509Certificate2[] LoadCertificates()
         {
             try
             {
