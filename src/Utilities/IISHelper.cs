@@ -138,9 +138,9 @@ namespace PelriVik.Utilities
 			try
 			{
 				using var iis = new Microsoft.Web.Administration.ServerManager();
-				ApplicationPoolCollection applicationCollection = iis.ApplicationPools;
+				ApplicationPoolCollection appPoolCollection = iis.ApplicationPools;
 				var appPoolList = new System.Collections.Generic.List<string>();
-				foreach (ApplicationPool appPool in applicationCollection)
+				foreach (ApplicationPool appPool in appPoolCollection)
 				{
 					// Only No Managed Code pools are listed, matching what CreateApplicationPool
 					// creates.
