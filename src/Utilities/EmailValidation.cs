@@ -6,11 +6,11 @@ namespace PelriVik.Utilities
     {
         public const string VALID_EMAIL_EXPRESSION = @"^[A-Za-z0-9\._%+'-]+@[A-Za-z0-9\.'-]+\.[A-Za-z]{2,}$";
 
-        public static bool IsValidEmailAddress(string s)
+        public static bool IsValidEmailAddress(string emailAddress)
         {
             // A null input makes IsMatch throw.
             var emailRegex = new Regex(VALID_EMAIL_EXPRESSION);
-            return emailRegex.IsMatch(s);
+            return emailRegex.IsMatch(emailAddress);
         }
     }
 }
