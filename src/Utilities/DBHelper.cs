@@ -66,7 +66,7 @@ namespace PelriVik.Utilities
                 //check backups folder
                 var backupLocation = Path.Combine(path, "..", "installbackup");
                 // check if the key file exists in the decisions server path
-                if (File.Exists(Path.Combine(path, "Keys.dat")))
+                if (File.Exists(Path.Combine(path, EncryptionKeys.ENCRYPTION_KEYS_FILE_NAME)))
                 {
                     return false;
                 }
@@ -104,8 +104,7 @@ namespace PelriVik.Utilities
             }
             else
             {
-                IDbConnection con = null;
-                con = setup.GetMSSQLConnection(false);
+                IDbConnection con = setup.GetMSSQLConnection(false);
 
                 // Types other than MSSQL, such as Azure, are tested by simply opening and closing
                 // a connection.
@@ -155,22 +154,22 @@ namespace PelriVik.Utilities
             string dbName;
             if (setup.DataBaseType == DataBaseType.POSTGRES)
             {
-                var con = new NpgsqlConnectionStringBuilder(connectionString);
-                dbName = con.Database;
+                var builder = new NpgsqlConnectionStringBuilder(connectionString);
+                dbName = builder.Database;
             }
             else
             {
-                var conString = new SqlConnectionStringBuilder(connectionString);
-                dbName = conString.InitialCatalog;
+                var builder = new SqlConnectionStringBuilder(connectionString);
+                dbName = builder.InitialCatalog;
             }
             return GetDBValidation(dbName);
         }
 
         public static void ValidateConnectionString(string connectionString, WizardSetup setup)
         {
-            string valid = GetConnectionStringValidation(connectionString, setup);
-            if (!string.IsNullOrEmpty(valid))
-                throw new Exception(valid);
+            string error = GetConnectionStringValidation(connectionString, setup);
+            if (!string.IsNullOrEmpty(error))
+                throw new Exception(error);
         }
 
         #endregion
@@ -195,16 +194,12 @@ namespace PelriVik.Utilities
         /// </summary>
         private static IDbConnection GetPostgresConnection(this WizardSetup setup, bool includeDatabase)
         {
-            var connectionString = setup.GetDBConnectionString(includeDatabase);
-
-            return new NpgsqlConnection(connectionString);
+            return new NpgsqlConnection(setup.GetDBConnectionString(includeDatabase));
         }
 
         private static IDbConnection GetMSSQLConnection(this WizardSetup setup, bool includeDatabase)
         {
-            var connectionString = setup.GetDBConnectionString(includeDatabase);
-
-            return new SqlConnection(connectionString);
+            return new SqlConnection(setup.GetDBConnectionString(includeDatabase));
         }
 
 		// Check if the full Text search is enabled for SQL server
@@ -249,9 +244,7 @@ namespace PelriVik.Utilities
                         // Ends every other session on the target database, excluding this one
                         // (@@SPId), so create or restore does not block on open connections. A
                         // failure is only logged.
-                        var createTablesCommand = "DECLARE @SQL varchar(max) SET @SQL = '' SELECT @SQL = @SQL + 'Kill ' + Convert(varchar, SPId) + ';' FROM MASTER..SysProcesses WHERE DBId = DB_ID(@DatabaseName) AND SPId <> @@SPId; EXEC(@SQL)";
-
-                        cmd.CommandText = createTablesCommand;
+                        cmd.CommandText = "DECLARE @SQL varchar(max) SET @SQL = '' SELECT @SQL = @SQL + 'Kill ' + Convert(varchar, SPId) + ';' FROM MASTER..SysProcesses WHERE DBId = DB_ID(@DatabaseName) AND SPId <> @@SPId; EXEC(@SQL)";
                         if (con.State == ConnectionState.Closed) { con.Open(); }
                         cmd.ExecuteNonQuery();
                     }
@@ -360,9 +353,7 @@ namespace PelriVik.Utilities
                     AddDatabaseNameParameter(cmd, setup.TxtDBDatabase);
                     try
                     {
-                        var createTablesCommand = "DECLARE @SQL varchar(max) SET @SQL = '' SELECT @SQL = @SQL + 'Kill ' + Convert(varchar, SPId) + ';' FROM MASTER..SysProcesses WHERE DBId = DB_ID(@DatabaseName) AND SPId <> @@SPId; EXEC(@SQL)";
-
-                        cmd.CommandText = createTablesCommand;
+                        cmd.CommandText = "DECLARE @SQL varchar(max) SET @SQL = '' SELECT @SQL = @SQL + 'Kill ' + Convert(varchar, SPId) + ';' FROM MASTER..SysProcesses WHERE DBId = DB_ID(@DatabaseName) AND SPId <> @@SPId; EXEC(@SQL)";
                         if (con.State == ConnectionState.Closed) { con.Open(); }
                         cmd.ExecuteNonQuery();
                     }
@@ -397,8 +388,7 @@ namespace PelriVik.Utilities
         /// </summary>
         public static bool CheckSQL2012Exists()
         {
-            var regView = RegistryView.Registry64;
-            using (var hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, regView))
+            using (var hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
             {
                 RegistryKey key;
                 key = hklm.OpenSubKey(@"SOFTWARE\Microsoft\Microsoft SQL Server\110", false);
@@ -408,8 +398,7 @@ namespace PelriVik.Utilities
 
         public static bool CheckSQL2012SQLLocalDBExists()
         {
-            var regView = RegistryView.Registry64;
-            using (var hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, regView))
+            using (var hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
             {
 
                 RegistryKey key;
