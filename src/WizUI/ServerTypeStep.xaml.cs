@@ -28,10 +28,10 @@ namespace PelriVik.WizUI
         public override void DoWork(object sender, DoWorkEventArgs e)
         {
             base.DoWork(sender, e);
-            Dispatcher.Invoke((Action)(() =>
+            Dispatcher.Invoke(() =>
             {
                 _window.Setup.ServerType = GetServerTypeFromUIControls();
-            }));
+            });
         }
 
         /// <summary>
