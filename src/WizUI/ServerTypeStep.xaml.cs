@@ -100,12 +100,12 @@ namespace PelriVik.WizUI
                     _window.Setup.ServerType = ServerType.Standard;
                     break;
             }
-            string DynamicLocModLoad = PelriVik.Utilities.SettingsHelper.ReadStringNode(nav, "/Settings/DynamicLocalModuleLoading");
+            string dynamicLocalModuleLoading = PelriVik.Utilities.SettingsHelper.ReadStringNode(nav, "/Settings/DynamicLocalModuleLoading");
             // A missing or invalid value makes Parse throw, which is ignored so the current
             // AllowDynamicLoadingLocals stays.
             try
             {
-                _window.Setup.AllowDynamicLoadingLocals = Boolean.Parse(DynamicLocModLoad);
+                _window.Setup.AllowDynamicLoadingLocals = Boolean.Parse(dynamicLocalModuleLoading);
             }
             catch
             {
