@@ -66,14 +66,14 @@ namespace PelriVik.WizUI
         /// </summary>
         private void checkSaveToFile_Checked(object sender, RoutedEventArgs e)
         {
-            SaveFileDialog OpenFileDilog = new SaveFileDialog();
+            SaveFileDialog saveFileDialog = new SaveFileDialog();
             encryptedSettingFile.Visibility = Visibility.Visible;
             // Encryption is on by default every time saving is chosen.
             encryptedSettingFile.IsChecked = true;
-            OpenFileDilog.Filter = "XML files (*.xml)|*.xml|All files (*.*)|*.*";
-            bool? result = OpenFileDilog.ShowDialog();
+            saveFileDialog.Filter = "XML files (*.xml)|*.xml|All files (*.*)|*.*";
+            bool? result = saveFileDialog.ShowDialog();
             if (result == true)
-                saveSettingfilePath = OpenFileDilog.FileName;
+                saveSettingfilePath = saveFileDialog.FileName;
             else
                 checkSaveToFile.IsChecked = false;
            
