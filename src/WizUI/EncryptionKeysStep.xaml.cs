@@ -80,16 +80,16 @@ namespace PelriVik.WizUI
             if (!String.IsNullOrEmpty(installPath))
             {
                 // The backup folder sits beside the install folder, one level up.
-                string backupFile = Path.Combine(installPath, "..", "installbackup");
+                string backupFolder = Path.Combine(installPath, "..", "installbackup");
                 if (File.Exists(Path.Combine(installPath, "Keys.dat")))
                 {
                     tbKeysStatus.Text = "You already have keys configured and saved.  There is no need to make any changes on this page unless you are having problems.";
                     txtRestoreText.Text = "(Optional) If you want to replace the key file on this server you can browse to the file and click 'Restore Key File'";
                     return;
                 }
-                else if (Directory.Exists(backupFile))
+                else if (Directory.Exists(backupFolder))
                 {
-                    DirectoryInfo backUpDir = new DirectoryInfo(backupFile);
+                    DirectoryInfo backUpDir = new DirectoryInfo(backupFolder);
                     // Backed-up key files have a suffix after "keys.dat."; any match counts as old
                     // keys.
                     var prevKeys = backUpDir.GetFiles("keys.dat.*");
