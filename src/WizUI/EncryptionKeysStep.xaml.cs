@@ -81,7 +81,7 @@ namespace PelriVik.WizUI
             {
                 // The backup folder sits beside the install folder, one level up.
                 string backupFolder = Path.Combine(installPath, "..", "installbackup");
-                if (File.Exists(Path.Combine(installPath, "Keys.dat")))
+                if (File.Exists(Path.Combine(installPath, EncryptionKeys.ENCRYPTION_KEYS_FILE_NAME)))
                 {
                     tbKeysStatus.Text = "You already have keys configured and saved.  There is no need to make any changes on this page unless you are having problems.";
                     txtRestoreText.Text = "(Optional) If you want to replace the key file on this server you can browse to the file and click 'Restore Key File'";
