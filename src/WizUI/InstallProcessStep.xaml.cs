@@ -146,7 +146,7 @@ namespace PelriVik.WizUI
             {
 
 
-                InstallStatusEnum status = (InstallStatusEnum)setup.InstallStatus;
+                InstallStatusEnum status = setup.InstallStatus;
                 // Success and Error both move straight to FinalStep, because navigation buttons
                 // are hidden on this step.
                 if (status == InstallStatusEnum.Success || status == InstallStatusEnum.Error)
