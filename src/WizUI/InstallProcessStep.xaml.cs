@@ -24,7 +24,6 @@ namespace PelriVik.WizUI
         private DispatcherTimer rotateImageTimer;
         private string[] imagePaths;
         private int nextImage;
-        private ObservableCollection<string> temp = new ObservableCollection<string>();
 
         public InstallProcessStep(MainWindow window) : base(window)
         {
@@ -114,7 +113,6 @@ namespace PelriVik.WizUI
             {
                 if (sender is ObservableCollection<string>)
                 {
-                    temp = (sender as ObservableCollection<string>);
                     if ((sender as ObservableCollection<string>).Count > 0)
                     {
                         Dispatcher.Invoke(DispatcherPriority.Normal, new Action(delegate ()
