@@ -217,8 +217,7 @@ namespace PelriVik.WizUI
         {
             // The picture is kept 100 less than the control's height, so a height of 500 gives an
             // image 400 high.
-            double resizedWidth = Math.Max(0, sizeInfo.NewSize.Height - 100);
-            imgDemo.Height = resizedWidth;
+            imgDemo.Height = Math.Max(0, sizeInfo.NewSize.Height - 100);
             base.OnRenderSizeChanged(sizeInfo);
         }
     }
