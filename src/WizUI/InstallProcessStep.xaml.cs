@@ -2,7 +2,6 @@ using System;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Windows;
-using PelriVik;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using PelriVik.Utilities;
