@@ -60,9 +60,6 @@ namespace PelriVik.WizUI
         }
 
 
-        string baseUrl;
-        string domainName;
-        string virualDirectoryName;
         public override void DoWork(object sender, DoWorkEventArgs e)
         {
             base.DoWork(sender, e);
