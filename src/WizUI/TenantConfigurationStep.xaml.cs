@@ -63,7 +63,7 @@ namespace PelriVik.WizUI
         public override void DoWork(object sender, DoWorkEventArgs e)
         {
             base.DoWork(sender, e);
-            string url = String.Empty;
+            string instanceName = String.Empty;
             string controlInstanceURl = String.Empty;
             string controlAuthkey = String.Empty;
             // DoWork runs off the UI thread (it takes DoWorkEventArgs), and WPF text boxes can
@@ -71,7 +71,7 @@ namespace PelriVik.WizUI
             // Dispatcher first.
             this.Dispatcher.Invoke(() =>
             {
-                url = txtInstanceName.Text;
+                instanceName = txtInstanceName.Text;
                 controlInstanceURl = txtControlInstanceURL.Text;
                 controlAuthkey = txtInstanceAuthenticationKey.Text;
             });
@@ -80,7 +80,7 @@ namespace PelriVik.WizUI
 
             // IsNullOrEmpty lets a whitespace-only name through; only a truly empty box is
             // reported.
-            if (String.IsNullOrEmpty(url))
+            if (String.IsNullOrEmpty(instanceName))
             {
                 errors.Add("Please provide Instance Name");
             }
@@ -105,7 +105,7 @@ namespace PelriVik.WizUI
                 MessageBox.Show(String.Join(Environment.NewLine, errors), "Error");
             }
 
-            _window.Setup.InstanceName = url;
+            _window.Setup.InstanceName = instanceName;
             _window.Setup.InstanceAuthenticationKey = controlAuthkey;
             _window.Setup.ControlInstanceURL = controlInstanceURl;
         }
