@@ -64,7 +64,7 @@ namespace PelriVik.WizUI
         {
             base.DoWork(sender, e);
             string instanceName = String.Empty;
-            string controlInstanceURl = String.Empty;
+            string controlInstanceUrl = String.Empty;
             string controlAuthkey = String.Empty;
             // DoWork runs off the UI thread (it takes DoWorkEventArgs), and WPF text boxes can
             // only be read on their owning thread, so the values are copied out through the
@@ -72,7 +72,7 @@ namespace PelriVik.WizUI
             this.Dispatcher.Invoke(() =>
             {
                 instanceName = txtInstanceName.Text;
-                controlInstanceURl = txtControlInstanceURL.Text;
+                controlInstanceUrl = txtControlInstanceURL.Text;
                 controlAuthkey = txtInstanceAuthenticationKey.Text;
             });
 
@@ -86,7 +86,7 @@ namespace PelriVik.WizUI
             }
             // The control URL and key are required only for Tenant. A Hosted server needs just the
             // instance name, which matches the panel hidden in BeforeShow.
-            if (_window.Setup.ServerType == ServerType.Tenant && String.IsNullOrEmpty(controlInstanceURl))
+            if (_window.Setup.ServerType == ServerType.Tenant && String.IsNullOrEmpty(controlInstanceUrl))
             {
                 errors.Add("Please provide Control Instance URL");
             }
@@ -107,7 +107,7 @@ namespace PelriVik.WizUI
 
             _window.Setup.InstanceName = instanceName;
             _window.Setup.InstanceAuthenticationKey = controlAuthkey;
-            _window.Setup.ControlInstanceURL = controlInstanceURl;
+            _window.Setup.ControlInstanceURL = controlInstanceUrl;
         }
 
         private void NumberValidationTextBox(object sender, TextCompositionEventArgs e)
