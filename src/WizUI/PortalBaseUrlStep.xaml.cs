@@ -22,7 +22,7 @@ namespace PelriVik.WizUI
         /// Filled from the text box in DoWork and written to Setup as the self-hosting virtual
         /// directory name.
         /// </summary>
-        private string virualDirectoryName;
+        private string virtualDirectoryName;
         
         public override int Order => 8;
 
@@ -78,7 +78,7 @@ namespace PelriVik.WizUI
                 Int32.TryParse(txtHttpPort.Text,out httpPort);
                 Int32.TryParse(txtHttpsPort.Text, out httpsPort);
                 domainName = txtDomainName.Text;
-                virualDirectoryName = txtVirtualDirectoryName.Text;
+                virtualDirectoryName = txtVirtualDirectoryName.Text;
             });
             if (_window.Setup.HostingType == HostingOptions.IISHosting) //validation for IIS hosting
             {
@@ -121,7 +121,7 @@ namespace PelriVik.WizUI
                 _window.Setup.HttpsCertificatePath = certificateFilePath;
                 _window.Setup.HttpPort = httpPort;
                 _window.Setup.HttpsPort = httpsPort;
-                _window.Setup.TxtVirtualDirectoryName = virualDirectoryName;
+                _window.Setup.TxtVirtualDirectoryName = virtualDirectoryName;
                 // Built last so it uses the ports just stored in Setup.
                 _window.Setup.TxtBaseUrl = GetSelftHostingBaseUrl();
             }
