@@ -123,7 +123,7 @@ namespace PelriVik.WizUI
                 _window.Setup.HttpsPort = httpsPort;
                 _window.Setup.TxtVirtualDirectoryName = virtualDirectoryName;
                 // Built last so it uses the ports just stored in Setup.
-                _window.Setup.TxtBaseUrl = GetSelftHostingBaseUrl();
+                _window.Setup.TxtBaseUrl = GetSelfHostingBaseUrl();
             }
                 
         }
@@ -240,7 +240,7 @@ namespace PelriVik.WizUI
             }
         }
 
-        private string GetSelftHostingBaseUrl()
+        private string GetSelfHostingBaseUrl()
         {
             string type = _window.Setup.EnableHttps && !_window.Setup.EnableHttp ? "https://" : "http://";
             int portNo = _window.Setup.EnableHttps && !_window.Setup.EnableHttp ? _window.Setup.HttpsPort : _window.Setup.HttpPort;
