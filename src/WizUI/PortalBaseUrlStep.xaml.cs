@@ -178,15 +178,15 @@ namespace PelriVik.WizUI
             Log.Current.LogDebug("reading HttpsCertificatePassword info from settings.xml");
             _window.Setup.HttpsCertificatePassword = PelriVik.Utilities.SettingsHelper.ReadDencryptedStringNode(nav, "/Settings/HttpsCertificatePassword");
             Log.Current.LogDebug("reading EnableHttp info from settings.xml");
-            string EnableHttp = PelriVik.Utilities.SettingsHelper.ReadStringNode(nav, "/Settings/EnableHttp");
+            string enableHttpText = PelriVik.Utilities.SettingsHelper.ReadStringNode(nav, "/Settings/EnableHttp");
             Boolean enableHttp;
-            Boolean.TryParse(EnableHttp, out enableHttp);
+            Boolean.TryParse(enableHttpText, out enableHttp);
             _window.Setup.EnableHttp = enableHttp;
             Log.Current.LogDebug("reading EnableHttps info from settings.xml");
-            string EnableHttps = PelriVik.Utilities.SettingsHelper.ReadStringNode(nav, "/Settings/EnableHttps");
-            Boolean enablesHttps;
-            Boolean.TryParse(EnableHttps, out enablesHttps);
-            _window.Setup.EnableHttps = enablesHttps;
+            string enableHttpsText = PelriVik.Utilities.SettingsHelper.ReadStringNode(nav, "/Settings/EnableHttps");
+            Boolean enableHttps;
+            Boolean.TryParse(enableHttpsText, out enableHttps);
+            _window.Setup.EnableHttps = enableHttps;
             string httpPort = PelriVik.Utilities.SettingsHelper.ReadStringNode(nav, "/Settings/HttpPort");
             int port = 0;
             Int32.TryParse(httpPort, out port);
@@ -199,10 +199,10 @@ namespace PelriVik.WizUI
             Int32.TryParse(httpsPort, out httpsportno);
             _window.Setup.HttpsPort = httpsportno;
             DefaultHttpsPort = httpsportno;
-            string EnableHttpToHttpsRedirection = PelriVik.Utilities.SettingsHelper.ReadStringNode(nav, "/Settings/EnableHttpToHttpsRedirection");
-            Boolean enablehttptohttpsredirection;
-            Boolean.TryParse(EnableHttpToHttpsRedirection, out enablehttptohttpsredirection);
-            _window.Setup.EnableHttpToHttpsRedirection = enablehttptohttpsredirection;
+            string enableHttpToHttpsRedirectionText = PelriVik.Utilities.SettingsHelper.ReadStringNode(nav, "/Settings/EnableHttpToHttpsRedirection");
+            Boolean enableHttpToHttpsRedirection;
+            Boolean.TryParse(enableHttpToHttpsRedirectionText, out enableHttpToHttpsRedirection);
+            _window.Setup.EnableHttpToHttpsRedirection = enableHttpToHttpsRedirection;
             Log.Current.LogDebug("reading SelfHostingVirtualDirectoryName info from settings.xml");
             _window.Setup.TxtVirtualDirectoryName = PelriVik.Utilities.SettingsHelper.ReadStringNode(nav, "/Settings/SelfHostingVirtualDirectoryName");
         }
