@@ -195,10 +195,10 @@ namespace PelriVik.WizUI
             // and ChangedHttpsPort.
             DefaultHttpPort = port;
             string httpsPort = PelriVik.Utilities.SettingsHelper.ReadStringNode(nav, "/Settings/HttpsPort");
-            int httpsportno = 0;
-            Int32.TryParse(httpsPort, out httpsportno);
-            _window.Setup.HttpsPort = httpsportno;
-            DefaultHttpsPort = httpsportno;
+            int httpsPortNumber = 0;
+            Int32.TryParse(httpsPort, out httpsPortNumber);
+            _window.Setup.HttpsPort = httpsPortNumber;
+            DefaultHttpsPort = httpsPortNumber;
             string enableHttpToHttpsRedirectionText = PelriVik.Utilities.SettingsHelper.ReadStringNode(nav, "/Settings/EnableHttpToHttpsRedirection");
             Boolean enableHttpToHttpsRedirection;
             Boolean.TryParse(enableHttpToHttpsRedirectionText, out enableHttpToHttpsRedirection);
