@@ -242,9 +242,9 @@ namespace PelriVik.WizUI
 
         private string GetSelfHostingBaseUrl()
         {
-            string type = _window.Setup.EnableHttps && !_window.Setup.EnableHttp ? "https://" : "http://";
+            string scheme = _window.Setup.EnableHttps && !_window.Setup.EnableHttp ? "https://" : "http://";
             int portNo = _window.Setup.EnableHttps && !_window.Setup.EnableHttp ? _window.Setup.HttpsPort : _window.Setup.HttpPort;
-            return $"{type}{domainName}:{portNo}";
+            return $"{scheme}{domainName}:{portNo}";
         }
 
         /// <summary>
