@@ -200,7 +200,7 @@ namespace PelriVik.WizUI
         {
             try
             {
-                Utilities.IISHelper.CreateApplicationPool("Decisions");
+                Utilities.IISHelper.CreateApplicationPool(WizardSetup.DEFAULT_APPLICATION_POOL);
                 addAppPool.Visibility = Visibility.Hidden;
                 grdAppPool.Children.Clear();
                 PopulateIISApplicationPools();
