@@ -102,9 +102,9 @@ namespace PelriVik.WizUI
                     //Get the contents of the page via C# code:
                     var request = (HttpWebRequest)WebRequest.Create(path);
                     using var response = (HttpWebResponse)request.GetResponse();
-                    var encoding0 = Encoding.GetEncoding(1252);
-                    var responseStream0 = new StreamReader(response.GetResponseStream(), encoding0);
-                    var web = responseStream0.ReadToEnd();
+                    var encoding = Encoding.GetEncoding(1252);
+                    var responseReader = new StreamReader(response.GetResponseStream(), encoding);
+                    var web = responseReader.ReadToEnd();
                     // Tags become separators, and text pieces containing ".zip" are kept as file
                     // names.
                     var stripped = new Regex("<.*?>", RegexOptions.Compiled).Replace(web, "|");//replace any text enclosed in < >
