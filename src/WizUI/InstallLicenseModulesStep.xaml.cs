@@ -120,9 +120,9 @@ namespace PelriVik.WizUI
                     // On .NET Core, code page 1252 needs the code pages encoding provider
                     // registered, otherwise this throws. Any failure here ends in the catch below
                     // with the list box left unset.
-                    var encoding0 = Encoding.GetEncoding(1252);
-                    var responseStream0 = new StreamReader(response.GetResponseStream(), encoding0);
-                    var web = responseStream0.ReadToEnd();
+                    var encoding = Encoding.GetEncoding(1252);
+                    var responseReader = new StreamReader(response.GetResponseStream(), encoding);
+                    var web = responseReader.ReadToEnd();
                     // Each tag becomes a separator, so only text between tags remains. For
                     // example, <a href="x.zip">A.zip</a> yields the piece "A.zip". Attribute
                     // values are discarded with their tags.
