@@ -67,11 +67,11 @@ namespace PelriVik.WizUI
 
             // A null or empty result means nothing is shown. Otherwise every name found is joined
             // into one warning.
-            var licensedModuleList = DbHelper.GetListOfModulesNotSelectedForInstall(_window.Setup, moduleFiles);
-            if (licensedModuleList != null && licensedModuleList.Count > 0)
+            var notSelectedModules = DbHelper.GetListOfModulesNotSelectedForInstall(_window.Setup, moduleFiles);
+            if (notSelectedModules != null && notSelectedModules.Count > 0)
             {
                 var warningMessage = @"{0} module(s) were previously installed but has not been selected. This is not recommended and may cause problems.";
-                var content = string.Format(warningMessage, string.Join(",", licensedModuleList));
+                var content = string.Format(warningMessage, string.Join(",", notSelectedModules));
                 MessageBox.Show(content);
             }
         }
