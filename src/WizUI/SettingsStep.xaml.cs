@@ -189,9 +189,8 @@ namespace PelriVik.WizUI
 
             bool? checkSystemAdmin = null;
             string userNameText = string.Empty, password = string.Empty, confirmPassword = string.Empty;
-            bool? isUrlChecked = null;
+            bool? isDirectoryChecked = null;
 
-            // isUrlChecked holds the directory radio button's state, despite its name.
             Dispatcher.Invoke(() =>
             {
                 ReValidateControls();
@@ -200,7 +199,7 @@ namespace PelriVik.WizUI
                 password = txtPassword.Password;
                 confirmPassword = txtConfirmPassword.Password;
                 _window.btnBack.IsEnabled = true;
-                isUrlChecked = radioDirectorySource.IsChecked;
+                isDirectoryChecked = radioDirectorySource.IsChecked;
             });
 
             try
@@ -261,7 +260,7 @@ namespace PelriVik.WizUI
             }
 
             // With the directory source chosen, the URL test is skipped.
-            if (isUrlChecked.HasValue && isUrlChecked.Value)
+            if (isDirectoryChecked.HasValue && isDirectoryChecked.Value)
                 WorkComplete();
             else
             {
