@@ -92,9 +92,9 @@ namespace PelriVik.WizUI
 				{
 					this.TryOpenIE();
 				}
-				catch (Exception ex1)
+				catch (Exception ex)
 				{
-					Log.Current.LogError(ex1.ToString());
+					Log.Current.LogError(ex.ToString());
 				}
 
 				this._window.Close();
