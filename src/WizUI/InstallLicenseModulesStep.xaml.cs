@@ -67,11 +67,11 @@ namespace PelriVik.WizUI
 
             // A null or empty result means nothing is shown. Otherwise every name found is joined
             // into one warning.
-            var licensedModuleList = DbHelper.GetListOfModulesNotSelectedForInstall(_window.Setup, moduleFiles);
-            if (licensedModuleList != null && licensedModuleList.Count > 0)
+            var notSelectedModules = DbHelper.GetListOfModulesNotSelectedForInstall(_window.Setup, moduleFiles);
+            if (notSelectedModules != null && notSelectedModules.Count > 0)
             {
                 var warningMessage = @"{0} module(s) were previously installed but has not been selected. This is not recommended and may cause problems.";
-                var content = string.Format(warningMessage, string.Join(",", licensedModuleList));
+                var content = string.Format(warningMessage, string.Join(",", notSelectedModules));
                 MessageBox.Show(content);
             }
         }
@@ -120,9 +120,9 @@ namespace PelriVik.WizUI
                     // On .NET Core, code page 1252 needs the code pages encoding provider
                     // registered, otherwise this throws. Any failure here ends in the catch below
                     // with the list box left unset.
-                    var encoding0 = Encoding.GetEncoding(1252);
-                    var responseStream0 = new StreamReader(response.GetResponseStream(), encoding0);
-                    var web = responseStream0.ReadToEnd();
+                    var encoding = Encoding.GetEncoding(1252);
+                    var responseReader = new StreamReader(response.GetResponseStream(), encoding);
+                    var web = responseReader.ReadToEnd();
                     // Each tag becomes a separator, so only text between tags remains. For
                     // example, <a href="x.zip">A.zip</a> yields the piece "A.zip". Attribute
                     // values are discarded with their tags.

@@ -62,11 +62,11 @@ namespace PelriVik.WizUI
         public override void DoWork(object sender, System.ComponentModel.DoWorkEventArgs e)
         {
             base.DoWork(sender, e);
-            var licensedModuleList = DbHelper.GetListOfModulesNotSelectedForInstall(_window.Setup, moduleFiles);
-            if (licensedModuleList != null && licensedModuleList.Count > 0)
+            var notSelectedModules = DbHelper.GetListOfModulesNotSelectedForInstall(_window.Setup, moduleFiles);
+            if (notSelectedModules != null && notSelectedModules.Count > 0)
             {
                 var warningMessage = @"{0} module(s) were previously installed but has not been selected. This is not recommended and may cause problems.";
-                var content = string.Format(warningMessage, string.Join(",", licensedModuleList));
+                var content = string.Format(warningMessage, string.Join(",", notSelectedModules));
                 MessageBox.Show(content);
             }
         }
@@ -102,9 +102,9 @@ namespace PelriVik.WizUI
                     //Get the contents of the page via C# code:
                     var request = (HttpWebRequest)WebRequest.Create(path);
                     using var response = (HttpWebResponse)request.GetResponse();
-                    var encoding0 = Encoding.GetEncoding(1252);
-                    var responseStream0 = new StreamReader(response.GetResponseStream(), encoding0);
-                    var web = responseStream0.ReadToEnd();
+                    var encoding = Encoding.GetEncoding(1252);
+                    var responseReader = new StreamReader(response.GetResponseStream(), encoding);
+                    var web = responseReader.ReadToEnd();
                     // Tags become separators, and text pieces containing ".zip" are kept as file
                     // names.
                     var stripped = new Regex("<.*?>", RegexOptions.Compiled).Replace(web, "|");//replace any text enclosed in < >

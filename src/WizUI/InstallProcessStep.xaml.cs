@@ -2,7 +2,6 @@ using System;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Windows;
-using PelriVik;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using PelriVik.Utilities;
@@ -24,7 +23,6 @@ namespace PelriVik.WizUI
         private DispatcherTimer rotateImageTimer;
         private string[] imagePaths;
         private int nextImage;
-        private ObservableCollection<string> temp = new ObservableCollection<string>();
 
         public InstallProcessStep(MainWindow window) : base(window)
         {
@@ -114,7 +112,6 @@ namespace PelriVik.WizUI
             {
                 if (sender is ObservableCollection<string>)
                 {
-                    temp = (sender as ObservableCollection<string>);
                     if ((sender as ObservableCollection<string>).Count > 0)
                     {
                         Dispatcher.Invoke(DispatcherPriority.Normal, new Action(delegate ()
@@ -146,7 +143,7 @@ namespace PelriVik.WizUI
             {
 
 
-                InstallStatusEnum status = (InstallStatusEnum)setup.InstallStatus;
+                InstallStatusEnum status = setup.InstallStatus;
                 // Success and Error both move straight to FinalStep, because navigation buttons
                 // are hidden on this step.
                 if (status == InstallStatusEnum.Success || status == InstallStatusEnum.Error)
@@ -219,8 +216,7 @@ namespace PelriVik.WizUI
         {
             // The picture is kept 100 less than the control's height, so a height of 500 gives an
             // image 400 high.
-            double resizedWidth = Math.Max(0, sizeInfo.NewSize.Height - 100);
-            imgDemo.Height = resizedWidth;
+            imgDemo.Height = Math.Max(0, sizeInfo.NewSize.Height - 100);
             base.OnRenderSizeChanged(sizeInfo);
         }
     }

@@ -22,7 +22,7 @@ namespace PelriVik.WizUI
         /// Filled from the text box in DoWork and written to Setup as the self-hosting virtual
         /// directory name.
         /// </summary>
-        private string virualDirectoryName;
+        private string virtualDirectoryName;
         
         public override int Order => 8;
 
@@ -78,7 +78,7 @@ namespace PelriVik.WizUI
                 Int32.TryParse(txtHttpPort.Text,out httpPort);
                 Int32.TryParse(txtHttpsPort.Text, out httpsPort);
                 domainName = txtDomainName.Text;
-                virualDirectoryName = txtVirtualDirectoryName.Text;
+                virtualDirectoryName = txtVirtualDirectoryName.Text;
             });
             if (_window.Setup.HostingType == HostingOptions.IISHosting) //validation for IIS hosting
             {
@@ -121,9 +121,9 @@ namespace PelriVik.WizUI
                 _window.Setup.HttpsCertificatePath = certificateFilePath;
                 _window.Setup.HttpPort = httpPort;
                 _window.Setup.HttpsPort = httpsPort;
-                _window.Setup.TxtVirtualDirectoryName = virualDirectoryName;
+                _window.Setup.TxtVirtualDirectoryName = virtualDirectoryName;
                 // Built last so it uses the ports just stored in Setup.
-                _window.Setup.TxtBaseUrl = GetSelftHostingBaseUrl();
+                _window.Setup.TxtBaseUrl = GetSelfHostingBaseUrl();
             }
                 
         }
@@ -178,15 +178,15 @@ namespace PelriVik.WizUI
             Log.Current.LogDebug("reading HttpsCertificatePassword info from settings.xml");
             _window.Setup.HttpsCertificatePassword = PelriVik.Utilities.SettingsHelper.ReadDencryptedStringNode(nav, "/Settings/HttpsCertificatePassword");
             Log.Current.LogDebug("reading EnableHttp info from settings.xml");
-            string EnableHttp = PelriVik.Utilities.SettingsHelper.ReadStringNode(nav, "/Settings/EnableHttp");
+            string enableHttpText = PelriVik.Utilities.SettingsHelper.ReadStringNode(nav, "/Settings/EnableHttp");
             Boolean enableHttp;
-            Boolean.TryParse(EnableHttp, out enableHttp);
+            Boolean.TryParse(enableHttpText, out enableHttp);
             _window.Setup.EnableHttp = enableHttp;
             Log.Current.LogDebug("reading EnableHttps info from settings.xml");
-            string EnableHttps = PelriVik.Utilities.SettingsHelper.ReadStringNode(nav, "/Settings/EnableHttps");
-            Boolean enablesHttps;
-            Boolean.TryParse(EnableHttps, out enablesHttps);
-            _window.Setup.EnableHttps = enablesHttps;
+            string enableHttpsText = PelriVik.Utilities.SettingsHelper.ReadStringNode(nav, "/Settings/EnableHttps");
+            Boolean enableHttps;
+            Boolean.TryParse(enableHttpsText, out enableHttps);
+            _window.Setup.EnableHttps = enableHttps;
             string httpPort = PelriVik.Utilities.SettingsHelper.ReadStringNode(nav, "/Settings/HttpPort");
             int port = 0;
             Int32.TryParse(httpPort, out port);
@@ -195,14 +195,14 @@ namespace PelriVik.WizUI
             // and ChangedHttpsPort.
             DefaultHttpPort = port;
             string httpsPort = PelriVik.Utilities.SettingsHelper.ReadStringNode(nav, "/Settings/HttpsPort");
-            int httpsportno = 0;
-            Int32.TryParse(httpsPort, out httpsportno);
-            _window.Setup.HttpsPort = httpsportno;
-            DefaultHttpsPort = httpsportno;
-            string EnableHttpToHttpsRedirection = PelriVik.Utilities.SettingsHelper.ReadStringNode(nav, "/Settings/EnableHttpToHttpsRedirection");
-            Boolean enablehttptohttpsredirection;
-            Boolean.TryParse(EnableHttpToHttpsRedirection, out enablehttptohttpsredirection);
-            _window.Setup.EnableHttpToHttpsRedirection = enablehttptohttpsredirection;
+            int httpsPortNumber = 0;
+            Int32.TryParse(httpsPort, out httpsPortNumber);
+            _window.Setup.HttpsPort = httpsPortNumber;
+            DefaultHttpsPort = httpsPortNumber;
+            string enableHttpToHttpsRedirectionText = PelriVik.Utilities.SettingsHelper.ReadStringNode(nav, "/Settings/EnableHttpToHttpsRedirection");
+            Boolean enableHttpToHttpsRedirection;
+            Boolean.TryParse(enableHttpToHttpsRedirectionText, out enableHttpToHttpsRedirection);
+            _window.Setup.EnableHttpToHttpsRedirection = enableHttpToHttpsRedirection;
             Log.Current.LogDebug("reading SelfHostingVirtualDirectoryName info from settings.xml");
             _window.Setup.TxtVirtualDirectoryName = PelriVik.Utilities.SettingsHelper.ReadStringNode(nav, "/Settings/SelfHostingVirtualDirectoryName");
         }
@@ -240,11 +240,11 @@ namespace PelriVik.WizUI
             }
         }
 
-        private string GetSelftHostingBaseUrl()
+        private string GetSelfHostingBaseUrl()
         {
-            string type = _window.Setup.EnableHttps && !_window.Setup.EnableHttp ? "https://" : "http://";
+            string scheme = _window.Setup.EnableHttps && !_window.Setup.EnableHttp ? "https://" : "http://";
             int portNo = _window.Setup.EnableHttps && !_window.Setup.EnableHttp ? _window.Setup.HttpsPort : _window.Setup.HttpPort;
-            return $"{type}{domainName}:{portNo}";
+            return $"{scheme}{domainName}:{portNo}";
         }
 
         /// <summary>

@@ -60,22 +60,19 @@ namespace PelriVik.WizUI
         }
 
 
-        string baseUrl;
-        string domainName;
-        string virualDirectoryName;
         public override void DoWork(object sender, DoWorkEventArgs e)
         {
             base.DoWork(sender, e);
-            string url = String.Empty;
-            string controlInstanceURl = String.Empty;
+            string instanceName = String.Empty;
+            string controlInstanceUrl = String.Empty;
             string controlAuthkey = String.Empty;
             // DoWork runs off the UI thread (it takes DoWorkEventArgs), and WPF text boxes can
             // only be read on their owning thread, so the values are copied out through the
             // Dispatcher first.
             this.Dispatcher.Invoke(() =>
             {
-                url = txtInstanceName.Text;
-                controlInstanceURl = txtControlInstanceURL.Text;
+                instanceName = txtInstanceName.Text;
+                controlInstanceUrl = txtControlInstanceURL.Text;
                 controlAuthkey = txtInstanceAuthenticationKey.Text;
             });
 
@@ -83,13 +80,13 @@ namespace PelriVik.WizUI
 
             // IsNullOrEmpty lets a whitespace-only name through; only a truly empty box is
             // reported.
-            if (String.IsNullOrEmpty(url))
+            if (String.IsNullOrEmpty(instanceName))
             {
                 errors.Add("Please provide Instance Name");
             }
             // The control URL and key are required only for Tenant. A Hosted server needs just the
             // instance name, which matches the panel hidden in BeforeShow.
-            if (_window.Setup.ServerType == ServerType.Tenant && String.IsNullOrEmpty(controlInstanceURl))
+            if (_window.Setup.ServerType == ServerType.Tenant && String.IsNullOrEmpty(controlInstanceUrl))
             {
                 errors.Add("Please provide Control Instance URL");
             }
@@ -108,9 +105,9 @@ namespace PelriVik.WizUI
                 MessageBox.Show(String.Join(Environment.NewLine, errors), "Error");
             }
 
-            _window.Setup.InstanceName = url;
+            _window.Setup.InstanceName = instanceName;
             _window.Setup.InstanceAuthenticationKey = controlAuthkey;
-            _window.Setup.ControlInstanceURL = controlInstanceURl;
+            _window.Setup.ControlInstanceURL = controlInstanceUrl;
         }
 
         private void NumberValidationTextBox(object sender, TextCompositionEventArgs e)
