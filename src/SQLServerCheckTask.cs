@@ -43,7 +43,7 @@ namespace PelriVik
             {
                 if (new SqlConnectionStringBuilder(connectionString).IntegratedSecurity && !string.IsNullOrEmpty(serviceAccountUsername))
                 {
-                    using (var token = ServiceHelper.LogonAccount(serviceAccountUsername, SettingsHelper.DencryptedString(serviceAccountPassword)))
+                    using (var token = ServiceHelper.LogonAccount(serviceAccountUsername, SettingsHelper.DecryptedString(serviceAccountPassword)))
                         return WindowsIdentity.RunImpersonated(token, CheckServer);
                 }
                 return CheckServer();

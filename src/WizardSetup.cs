@@ -477,7 +477,7 @@ namespace PelriVik
             }
             if (xdoc.DocumentElement.Name != "InstallerSetup")
                 return null;
-            string xml = SettingsHelper.ReadDencryptedStringNode(xdoc.CreateNavigator(), "/InstallerSetup/Setup");
+            string xml = SettingsHelper.ReadDecryptedStringNode(xdoc.CreateNavigator(), "/InstallerSetup/Setup");
             WizardSetup setup = (WizardSetup)serializer.Deserialize(new StringReader(xml));
             setup.SavedTo = file;
             return setup;
@@ -755,7 +755,7 @@ namespace PelriVik
                 if (!InstallSHMUsingLocalSystemAccount && !string.IsNullOrEmpty(TxtServiceAccountUsername))
                 {
                     account = TxtServiceAccountUsername;
-                    password = SettingsHelper.DencryptedString(TxtServiceAccountPassword);
+                    password = SettingsHelper.DecryptedString(TxtServiceAccountPassword);
                     reporter.ReportMessage("Granting " + account + " the right to log on as a service...");
                     LsaWrapperCaller.AddPrivileges(account, "SeServiceLogonRight");
                 }

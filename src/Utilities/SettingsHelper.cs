@@ -52,9 +52,9 @@ namespace PelriVik.Utilities
             WriteStringNode(xdoc, xpath, EncryptedString(value));
         }
 
-        public static string ReadDencryptedStringNode(XPathNavigator nav, string xpath)
+        public static string ReadDecryptedStringNode(XPathNavigator nav, string xpath)
         {
-            return DencryptedString(ReadStringNode(nav, xpath));
+            return DecryptedString(ReadStringNode(nav, xpath));
         }
 
         /// <summary>
@@ -71,7 +71,7 @@ namespace PelriVik.Utilities
         /// <summary>
         /// A value that is not a list of byte values is plain text and comes back as it is.
         /// </summary>
-        public static string DencryptedString(string value)
+        public static string DecryptedString(string value)
         {
             if (string.IsNullOrEmpty(value))
                 return value;

@@ -351,7 +351,7 @@ namespace PelriVik.WizUI
         {
             Log.Current.LogDebug("reading database info from settings.xml");
 
-            string connectionString = SettingsHelper.DencryptedString(SettingsHelper.ReadStringNode(nav, "/Settings/DatabaseConnectString"));
+            string connectionString = SettingsHelper.DecryptedString(SettingsHelper.ReadStringNode(nav, "/Settings/DatabaseConnectString"));
             string databaseType = SettingsHelper.ReadStringNode(nav, "/Settings/DataBaseType");
             // databaseType is dereferenced here, so a missing DataBaseType node is not handled.
             if (connectionString != null && (

@@ -329,7 +329,7 @@ namespace PelriVik.WizUI
                 if (_window.Setup.CheckEmailServerRequireAuthentication)
                 {
                     _window.Setup.TxtEmailServerUsername = SettingsHelper.ReadStringNode(nav, SETTINGROOT + "Mail/SmtpServer/Username");
-                    _window.Setup.TxtEmailServerPassword = SettingsHelper.ReadDencryptedStringNode(nav, SETTINGROOT + "Mail/SmtpServer/Password");
+                    _window.Setup.TxtEmailServerPassword = SettingsHelper.ReadDecryptedStringNode(nav, SETTINGROOT + "Mail/SmtpServer/Password");
                 }
 
                 _window.Setup.TxtSSLPort = SettingsHelper.ReadStringNode(nav, SETTINGROOT + "Mail/SmtpServer/Port");
@@ -358,7 +358,7 @@ namespace PelriVik.WizUI
             try
             {
                 // When decryption throws, the value set above is kept as is.
-                txtPassword.Password = SettingsHelper.DencryptedString(_window.Setup.TxtEmailServerPassword);
+                txtPassword.Password = SettingsHelper.DecryptedString(_window.Setup.TxtEmailServerPassword);
             }
             catch (Exception)
             {

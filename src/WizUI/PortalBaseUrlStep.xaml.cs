@@ -176,7 +176,7 @@ namespace PelriVik.WizUI
             Log.Current.LogDebug("reading HttpsCertificatePath info from settings.xml");
             _window.Setup.HttpsCertificatePath = PelriVik.Utilities.SettingsHelper.ReadStringNode(nav, "/Settings/HttpsCertificatePath");
             Log.Current.LogDebug("reading HttpsCertificatePassword info from settings.xml");
-            _window.Setup.HttpsCertificatePassword = PelriVik.Utilities.SettingsHelper.ReadDencryptedStringNode(nav, "/Settings/HttpsCertificatePassword");
+            _window.Setup.HttpsCertificatePassword = PelriVik.Utilities.SettingsHelper.ReadDecryptedStringNode(nav, "/Settings/HttpsCertificatePassword");
             Log.Current.LogDebug("reading EnableHttp info from settings.xml");
             string enableHttpText = PelriVik.Utilities.SettingsHelper.ReadStringNode(nav, "/Settings/EnableHttp");
             Boolean enableHttp;

@@ -17,7 +17,7 @@ namespace PelriVik.WizUI
             InitializeComponent();
             // The stored password is kept encrypted in Setup, so it is decrypted before it goes
             // into the password box.
-            txtServiceAccountPassword.Password = SettingsHelper.DencryptedString(_window.Setup.TxtServiceAccountPassword);
+            txtServiceAccountPassword.Password = SettingsHelper.DecryptedString(_window.Setup.TxtServiceAccountPassword);
         }
 
         public override int Order => 4;
