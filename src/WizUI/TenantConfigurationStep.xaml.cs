@@ -16,7 +16,7 @@ using PelriVik.Utilities;
 namespace PelriVik.WizUI
 {
     /// <summary>
-    /// Interaction logic for TenantConfiguation.xaml
+    /// Interaction logic for TenantConfigurationStep.xaml
     /// </summary>
     public partial class TenantConfigurationStep : BaseWizardStep, ISettingWriter, ISettingReader, IShowInNavigationList, IBeforeShowUI
     {
