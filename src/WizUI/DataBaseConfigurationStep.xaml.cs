@@ -17,8 +17,6 @@ namespace PelriVik.WizUI
     /// </summary>
     public partial class DataBaseConfigurationStep : BaseWizardStep, ISettingWriter, ISettingReader, IShowInNavigationList, IBeforeShowUI, IAfterStepCompleted
     {
-        List<System.Windows.Data.BindingExpression> bindingsToUpdate;
-
 
 
 
@@ -215,7 +213,7 @@ namespace PelriVik.WizUI
         {
             // The list is built on each call, from the connection type checked now, so a switch
             // between Basic and Custom changes which fields are revalidated.
-            bindingsToUpdate = new List<System.Windows.Data.BindingExpression>();
+            var bindingsToUpdate = new List<System.Windows.Data.BindingExpression>();
 
             if (radioCustomConnection.IsChecked == false)
             {
