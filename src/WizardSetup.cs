@@ -608,7 +608,7 @@ namespace PelriVik
                 if (InstallType == InstallType.ReInstall || IsInstalledOnLocalMachine)
                 {
                     reporter.ReportMessage("Stopping the installed server...");
-                    StopServer();
+                    StopServer(HostingType);
                 }
 
                 if ((DataBaseType == DataBaseType.MSSQL || DataBaseType == DataBaseType.AZURE)
@@ -766,9 +766,9 @@ namespace PelriVik
             ServiceHelper.StartApplicationService(SERVICE_NAME);
         }
 
-        private void StopServer()
+        private static void StopServer(HostingOptions hosting)
         {
-            if (HostingType == HostingOptions.IISHosting)
+            if (hosting == HostingOptions.IISHosting)
                 IISHelper.StopIIS();
             else
             {
@@ -788,9 +788,9 @@ namespace PelriVik
             {
                 HostingOptions hosting = Enum.TryParse(RegistryHelper.GetValueFromDecisionsRegistry("HostingType"), out HostingOptions recorded) ? recorded : HostingType;
                 reporter.ReportMessage("Stopping the server...");
+                StopServer(hosting);
                 if (hosting == HostingOptions.IISHosting)
                 {
-                    IISHelper.StopIIS();
                     string virtualDirectory = RegistryHelper.GetValueFromDecisionsRegistry("VirtualDirectoryName");
                     if (!string.IsNullOrEmpty(virtualDirectory))
                     {
@@ -798,15 +798,10 @@ namespace PelriVik
                         IISHelper.DeleteIISVirtualDirectory(virtualDirectory, RegistryHelper.GetValueFromDecisionsRegistry("SiteName"));
                     }
                 }
-                else
+                else if (ServiceHelper.ServiceExists(SERVICE_NAME))
                 {
-                    ServiceHelper.StopApplicationService(null, WATCHER_SERVICE_NAME, WATCHER_SERVICE_DISPLAY_NAME);
-                    ServiceHelper.StopApplicationService(null, SERVICE_NAME, SERVICE_DISPLAY_NAME);
-                    if (ServiceHelper.ServiceExists(SERVICE_NAME))
-                    {
-                        reporter.ReportMessage("Removing the " + SERVICE_DISPLAY_NAME + " service...");
-                        ServiceHelper.DeleteService(SERVICE_NAME);
-                    }
+                    reporter.ReportMessage("Removing the " + SERVICE_DISPLAY_NAME + " service...");
+                    ServiceHelper.DeleteService(SERVICE_NAME);
                 }
 
                 string package = RegistryHelper.GetValueFromDecisionsRegistry("InstallerPackage");
